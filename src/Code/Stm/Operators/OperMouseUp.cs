@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.IO;
+
+using ExprParser;
+
+namespace StmParser
+{
+	public sealed class OperMouseUp : OperStmBase
+	{
+		public InputNValue ButtonCode;
+		
+		[System.Runtime.InteropServices.DllImport("User32.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+		public static extern void mouse_event(uint dwFlags, uint dx, uint dy, uint dwData, uint dwExtraInfo);
+		
+		public void InitDefaults()
+		{
+		}
+		
+		internal void Calc(ExecutingContext ec)
+		{
+			switch(NumToInt(ButtonCode.res))
+			{
+				case 1:
+					mouse_event(4,0,0,0,0);
+					break;
+				case 2:
+					mouse_event(16,0,0,0,0);
+					break;
+				case 4:
+					mouse_event(64,0,0,0,0);
+					break;
+				case 5:
+					mouse_event(256,0,0,0,0);
+					break;
+				case 6:
+					mouse_event(1024,0,0,0,0);
+					break;
+				default:
+					throw new InvalidMouseKeyCodeException(scr, NumToInt(ButtonCode.res));
+			}
+		}
+		
+		internal void CalcSuppr(ExecutingContext ec)
+		{
+			int i = NumToInt(ButtonCode.res);
+			switch(i)
+			{
+				case 1: case 2: case 4: case 5: case 6:
+					ec.scr.SupprIO.ks[i] = (byte)~(128 | (~ec.scr.SupprIO.ks[i]));
+					break;
+				default:
+					throw new InvalidMouseKeyCodeException(scr, i);
+			}
+		}
+		
+		public OperMouseUp(StmBlock bl, string[] par) : base()
+		{
+			InitDefaults();
+			if(par.Length < 2)
+				throw new InsufficientStmParamCount(scr, 2,par);
+			ButtonCode = new DInputNValue(par[1]);
+		}
+		
+		public OperMouseUp(InputNValue kk, StmBlock bl) : base()
+		{
+			InitDefaults();
+			this.ButtonCode = kk;
+			this.bl = bl;
+			this.scr = bl.scr;
+		}
+		
+		protected internal OperMouseUp() : base()
+		{
+			InitDefaults();
+		}
+		
+		public override bool IsSame(StmBase stm)
+		{
+			var ot = stm as OperMouseUp;
+			if(ot == null)
+				return false;
+			bool b = ButtonCode.IsSame(ot.ButtonCode);
+			return b;
+		}
+		
+		public StmBase Simplify(InputNValue nkk)
+		{
+			StmBase ret;
+			var skk = nkk as SInputNValue;
+			if(skk != null)
+			{
+				int kkk = NumToInt( skk.res);
+				switch(kkk)
+				{
+					case 1: case 2: case 4: case 5: case 6:
+						ret =  new OperConstMouseUp((byte)kkk, bl);
+						break;
+					default:
+						throw new InvalidMouseKeyCodeException(scr, kkk);
+				}
+			}
+			else if(ButtonCode == nkk)
+				ret = this;
+			else
+				ret = new OperMouseUp(nkk, bl);
+			return ret;
+		}
+		
+		public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+		{
+			return Simplify(ButtonCode.Optimize(nvn, svn));
+		}
+		
+		public override StmBase FinalOptimize
+		(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+		{
+			return Simplify(ButtonCode.FinalOptimize(nvn, svn, ovn));
+		}
+		
+		public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+		{
+			return Simplify(ButtonCode.ReplaceVar(vname, oe, envn, esvn, eovn));
+		}
+		
+		public override IEnumerable<OptExprWrapper> GetAllExprs()
+		{
+			return ButtonCode.GetAllExprs();
+		}
+		
+		public override void Save(System.IO.BinaryWriter bw)
+		{
+			base.Save(bw);
+			bw.Write((byte)2);
+			bw.Write((byte)3);
+			ButtonCode.Save(bw);
+		}
+		
+		public static OperStmBase Load(BinaryReader br)
+		{
+			var ret = new OperMouseUp();
+			ret.ButtonCode = InputNValue.Load(br);
+			return ret;
+		}
+		
+		public override IEnumerable<Action<ExecutingContext>> GetCalc()
+		{
+			return new Action<ExecutingContext>[]
+			{
+				ButtonCode.GetCalc(),
+				scr.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+			};
+		}
+		
+		public override string ToString()
+		{
+			string s="";
+			StringBuilder sb = new StringBuilder();
+			asw(ref sb, "MouseU ");
+			asw(ref sb, ButtonCode.ToString());
+			AddVarTypesComments(sb, ButtonCode.GetAllExprs());
+			s = sb.ToString();
+			return s;
+		}
+	}
+}

@@ -1,0 +1,697 @@
+using ExprParser;
+using MiscData;
+using StmParser;
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+
+namespace StmParser
+{
+	public sealed class Script
+	{
+		// Инициализаторы
+		public void Initialize()
+		{
+			if (string.IsNullOrEmpty(read_start_lbl_name)) read_start_lbl_name = "";
+			if (string.IsNullOrEmpty(main_path)) main_path = "";
+			start_pos_def = false;
+			settings.hd();
+			LoadedFiles = new HashSet<string>();
+			bls = new Dictionary<string, StmBlock>();
+			SngDefConsts = new Dictionary<string, object>();
+			SngDefNums = new Dictionary<string, Tuple<bool, string>>();
+			SngDefStrs = new Dictionary<string, Tuple<bool, string>>();
+		}
+		
+		// Подключение готового скрипта из потока
+		public static Script LoadNew(string virtual_path, Stream str, ExecParams ep)
+		{
+			Script sb = new Script();
+			sb.settings = ep;
+			if (ep.SupprIO) sb.SupprIO = new SuppressedIOData();
+			
+			sb.read_start_lbl_name = virtual_path;
+			if (sb.read_start_lbl_name.Contains("#")) {
+				sb.main_path = sb.read_start_lbl_name.Remove(sb.read_start_lbl_name.IndexOf('#'));
+			}
+			else sb.main_path = sb.read_start_lbl_name;
+			sb.main_path = Path.GetDirectoryName(sb.main_path);
+			
+			BinaryReader br = new BinaryReader(str);
+			br.ReadBoolean();
+			
+			sb.LoadContent(virtual_path, br);
+			
+			return sb;
+		}
+		protected internal Script() { Initialize(); }
+		
+		static Script() { nfi = new NumberFormatInfo(); }
+		
+		// Печать
+		public override string ToString()
+		{
+			string res = "";
+			var sb = new StringBuilder();
+			var files = bls.Values.GroupBy(a => a.fname);
+			foreach (var ls in files) {
+				sb.Append(String.Format(" (file {0})",GetRelativePath(main_path,ls.Key)));
+				sb.Append("\n");
+				foreach (var l in ls) {
+					sb.Append(l.lbl);
+					sb.Append("\n");
+					sb.Append(l.ToString());
+					sb.Append("\n");
+				}
+			}
+			res = sb.ToString();
+			return res;
+		}
+		// Полное имя начального файла
+		public string read_start_lbl_name;
+		// Путь к папке начального файла
+		internal string main_path;
+		protected internal string BasePath { get { return main_path; } set { main_path = value; } }
+		public string MainPath { get { return main_path; } set { main_path = value; } }
+		
+		// Статус указания стартовой позиции
+		public bool start_pos_def;
+		
+		// Прочие параметры
+		public ExecParams settings;
+		
+		// Модуль связи с пользовательским интерфейсом
+		public SuppressedIOData SupprIO;
+		
+		// Делегат вывода
+		public OutputAction otp;
+		// Делегат вызова функции обратного вызова
+		public SuspendedCallHandler susp_called;
+		// Делегат прекращения выполнения скрипта
+		public StopNotifier stoped;
+		
+		internal static NumberFormatInfo nfi;
+		// Список подключённых файлов
+		public HashSet<string> LoadedFiles;
+		// Словарь которым перемещаются по скрипту
+		public Dictionary<string, StmBlock> bls;
+		
+		// Глобальные переменные, объявленные перед выполнением
+		// Константы
+		public Dictionary<string, object> SngDefConsts;
+		// Числа
+		public Dictionary<string, Tuple<bool, string>> SngDefNums;
+		protected internal string GetBlockFileName(StmBlock a)
+		{
+			var res = "";
+			var s = a;
+			res = s.fname;
+			return res;
+		}
+		// Строки
+		public Dictionary<string, Tuple<bool, string>> SngDefStrs;
+		
+		internal static char[] ScanDelimiters;
+		internal static char[] ExprDelimiters;
+		internal static char[] OperatorChars;
+		internal static char[] QuoteChars;
+		internal static char[] CommentChars;
+		internal static char[] TabChars;
+		public static char[] KeywordSeparators;
+		public static char[] NumberChars;
+		public static char[] BracketChars;
+		public static char[] ArgumentSeparators;
+		public static char[] WhitespaceChars;
+		public static char[] LabelChars;
+		public static char[] PathSeparators;
+		public static char[] ParenChars;
+		public static char[] TrailingChars;
+		
+		/// <summary> Объединение путей </summary>
+		/// <param name="p1">Путь папки</param>
+		/// <param name="p2">Путь файла или папки</param>
+		/// <returns>Если второй путь относительный, то возвращает объединение путей</returns>
+		/// <returns>Если второй путь полный, то возвращает его</returns>
+		internal static string CombinePaths(string p1, string p2)
+		{
+			string res = "";
+			while (p2.StartsWith("..\\")) {
+				p1 = Path.GetDirectoryName(p1);
+				p2 = p2.Remove(0, 3);
+			}
+			res = Path.Combine(p1, p2);
+			return res;
+		}
+		
+		protected internal static bool IsEqualPair(Tuple<string, string> a)
+		{
+			var b = a;
+			return b.Item1 == b.Item2;
+		}
+		
+		/// <summary>Относительный путь от части папки к файлу</summary>
+		/// <param name="p1">Путь папки</param>
+		/// <param name="p2">Путь файла или папки</param>
+		/// <returns>Относительный путь от p1 к p2</returns>
+		internal static string GetRelativePath(string p1, string p2)
+		{
+			string res = "";
+			var sb = new StringBuilder();
+			
+			var s1 = p1.Split('\\');
+			var s2 = p2.Split('\\');
+			int fst = PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple<string, string>(s1, s2).TakeWhile(IsEqualPair).Count();
+			
+			for (int i = 1; i <= s1.Length - fst; i++) sb.Append("..\\");
+			
+			string last = "";
+			foreach (var el in s2.Skip(fst)) {
+				last = el;
+				sb.Append(last);
+				sb.Append("\\");
+			}
+			sb.Length--;
+			
+			res = sb.ToString();
+			return res;
+		}
+		
+		internal string TrimLeadingTabs(string a)
+		{
+			string res = "";
+			Array.Resize(ref TabChars, 1);
+			TabChars[0] = '\t';
+			res = a.TrimStart(TabChars);
+			return res;
+		}
+		
+		// Подключить файл
+		internal bool ReadFile (object context, string lbl)
+		{
+			bool res = false;
+			lbl = lbl.Split(new char[]{'#'})[0];
+			if (!LoadedFiles.Add(lbl)) return false;
+			
+			res = true;
+			FileInfo fi = new FileInfo(lbl);
+			if (!fi.Exists) throw new RefFileNotFound(context, fi.FullName);
+			var main_lbl = fi.FullName;
+			
+			FileStream fs = fi.OpenRead();
+			StreamReader sr = new StreamReader(fs);
+			
+			string sig = "!PreComp=";
+			char[] sig_ch = new char[sig.Length];
+			sr.ReadBlock(sig_ch,0,sig_ch.Length);
+			if (new string(sig_ch) == sig) {
+				fs.Position = sig_ch.Length;
+				BinaryReader br = new BinaryReader(fs);
+				LoadAdd(main_lbl,br);
+				fs.Close();
+				return res;
+			}
+			else {
+				fs.Position = 0;
+				sr = new StreamReader(fs);
+			}
+			
+			string rc = sr.ReadToEnd();
+			rc = rc.Replace("\r", "");
+			string[] spl = Array.ConvertAll<string, string>(rc.Split(new char[]{'\n'}), TrimLeadingTabs);
+			sr.Close();
+			
+			StmBlock cur = new StmBlock(this);
+			
+			cur.lbl = "#";
+			cur.fname = main_lbl;
+			
+			bool last_op_is_jmp = false;
+			string ch = "";
+			
+			foreach (var el in spl) {
+				ch = el;
+				if (ch == "") continue;
+				string hdr = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(ch, " ", 2)[0];
+				if (hdr.StartsWith("#")) {
+					if (cur.lbl != "") bls.Add(cur.fname + cur.lbl, cur);
+					
+					if (last_op_is_jmp) {
+						cur.Seal();
+						cur = new StmBlock(this);
+						last_op_is_jmp = false;
+					}
+					else {
+						cur.Seal();
+						cur.next = new StmBlock(this);
+						cur = cur.next;
+					}
+					
+					cur.lbl = hdr;
+					cur.fname = main_lbl;
+					
+					if (bls.ContainsKey(cur.fname + cur.lbl)) throw new DuplicateLabelNameException(context, hdr);
+				}
+				else if ((hdr != "") && (!last_op_is_jmp)) {
+					StmBase stm = StmBase.FromString(cur, hdr, ExprParser_implementation______.ExprParser_implementation______.SmartSplit(ch, " ", -1));
+					if (stm == null) continue;
+					
+					cur.stms.Add(stm);
+					
+					if (stm is ICallOper) {
+						if (cur.lbl != "") bls.Add(cur.fname + cur.lbl, cur);
+						
+						cur.Seal();
+						cur.next = new StmBlock(this);
+						
+						cur = cur.next;
+						cur.lbl = "";
+						cur.fname = main_lbl;
+					}
+					else if (stm is IContextJumpOper) last_op_is_jmp = true;
+				}
+			}
+			cur.Seal();
+			if (cur.lbl != "") bls.Add(cur.fname + cur.lbl, cur);
+			
+			return res;
+		}
+		
+		// Конструкторы
+		
+		public Script (string fname, ExecParams ep)
+		{
+			Initialize();
+			settings = ep;
+			if (ep.SupprIO) SupprIO = new SuppressedIOData();
+			var rs = Screen.PrimaryScreen.WorkingArea.Size;
+			if (!settings.lib_mode) {
+				AddSngDef("WW", true, (double)rs.Width, VarAccessT.init_only, null);
+				AddSngDef("WH", true, (double)rs.Height, VarAccessT.init_only, null);
+			}
+			read_start_lbl_name = Path.GetFullPath(fname);
+			if (read_start_lbl_name.Contains("#")) {
+				main_path = read_start_lbl_name.Remove(read_start_lbl_name.IndexOf('#'));
+			}
+			else main_path = read_start_lbl_name;
+			main_path = Path.GetDirectoryName(main_path);
+			
+			ReadFile(null, read_start_lbl_name);
+			
+			AllCheckSngDef();
+			Optimize();
+		}
+		// Добавить глобальную переменную.
+		// Нельзя изменить const-переменную
+		public void AddSngDef(string vname, bool IsNum, object val, VarAccessT Access, string fname)
+		{
+			if (Access == VarAccessT.init_only) {
+				if (
+					SngDefNums.ContainsKey(vname) ||
+					SngDefStrs.ContainsKey(vname) ||
+					SngDefConsts.ContainsKey(vname) && !SngDefConsts[vname].Equals(val)
+				) throw new CannotOverrideConstException(null);
+				SngDefConsts[vname] = val;
+			}
+			else {
+				if (SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(null);
+				if ((!IsNum ? SngDefNums : SngDefStrs).ContainsKey(vname)) throw new ConflictingVarTypesException(null);
+				(!IsNum ? SngDefStrs : SngDefNums)[vname] = Tuple.Create(Access == VarAccessT.read_only, fname);
+			}
+		}
+		// Провести все проверки глобальных переменных
+		public void AllCheckSngDef()
+		{
+			foreach (var bl in bls.Values)
+				foreach (var stm in bl.stms)
+					stm.CheckSngDef();
+		}
+		// Проверить путь до объявления глобальной переменной
+		public void CheckCanOverride(string vname, string fname)
+		{
+			bool no_cause = true;
+			
+			if (SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(null);
+			Tuple<bool, string> ch;
+			if (SngDefNums.ContainsKey(vname)) ch = SngDefNums[vname];
+			else if (SngDefStrs.ContainsKey(vname)) ch = SngDefStrs[vname];
+			else return;
+			if (ch.Item1 && no_cause && ch.Item2 != fname) throw new CannotOverrideReadonlyException(null);
+		}
+		
+		// Заменить все возможные константы
+		public StmBase ReplaceAllConstsFor(StmBase stm)
+		{
+			foreach (var cst in SngDefConsts) {
+				OptExprBase res;
+				if (cst.Value is double) res = new OptNLiteralExpr((double)cst.Value);
+				else if (cst.Value is string) res = new OptSLiteralExpr((string)cst.Value);
+				else if (cst.Value == null) res = new OptNullLiteralExpr();
+				else throw new WrongConstTypeException(null);
+				stm = stm.ReplaceVar(cst.Key, res,new string[]{},new string[]{},new string[]{});
+			}
+			return stm;
+		}
+		// Заменить все возможные константы
+		public OptExprWrapper ReplaceAllConstsFor(OptExprWrapper oe)
+		{
+			foreach (var cst in SngDefConsts) {
+				OptExprBase res;
+				if (cst.Value is double) res = new OptNLiteralExpr((double)cst.Value);
+				else if (cst.Value is string) res = new OptSLiteralExpr((string)cst.Value);
+				else if (cst.Value == null) res = new OptNullLiteralExpr();
+				else throw new WrongConstTypeException(null);
+				oe = oe.ReplaceVar(cst.Key, res, new string[]{},new string[]{},new string[]{});
+			}
+			return oe;
+		}
+		public StmBase ReplaceAllConstsInStm(StmBase a)
+		{
+			var res = a;
+			return ReplaceAllConstsFor(res);
+		}
+		
+		// Оптимизация
+		public void Optimize()
+		{
+			var strong_opt = true;
+			foreach (var bl in bls.Values)
+				PABCSystem_implementation______.PABCSystem_implementation______.Transform(bl.stms, ReplaceAllConstsInStm);
+			if (!settings.lib_mode) {
+				string key = "";
+				foreach (var el in SngDefConsts.Keys.ToArray()) {
+					key = el;
+					SngDefConsts[key] = null;
+				}
+			}
+			var ref_found = true;
+			var pr = new List<StmBlockRef>();
+			while (ref_found) {
+				PABCSystem.PABCSystem.Writeln("opt");
+				PABCSystem.PABCSystem.Writeln(this);
+				PABCSystem.PABCSystem.Writeln(new string('-', 50));
+				// Проверка максимального размера блоков
+				foreach (var bl in bls.Values)
+					if (bl.stms.Count > settings.max_block_size) throw new BlockTooBigException(null, GetRelativePath(bl.scr.main_path, bl.fname + bl.lbl), bl.stms.Count, settings.max_block_size);
+				var opt_res = new HashSet<StmBlock>();
+				var strong_opt_need = start_pos_def &&
+					strong_opt &&
+					(from sp in bls.Values where sp.StartPos from a in sp.GetAllFRefs() select a).All(IsStaticBlockRef);
+				var need_analyze = new HashSet<StmBlock>(!strong_opt_need ? bls.Values : from a in bls.Values where a.StartPos select a);
+				var new_lbls = (from a in bls.Values from b in a.GetAllFRefs() where b is DynamicStmBlockRef select b).ToList();
+				ref_found = new_lbls.Count != 0 && strong_opt && pr.Except(new_lbls).Any();
+				pr = new_lbls;
+				var potential_remove = new List<StmBlock>();
+				if (pr.Count == 0) {
+					potential_remove.AddRange(need_analyze);
+					foreach (var el in need_analyze) {
+						foreach (var frf in el.GetAllFRefs()) {
+							potential_remove.Remove(((StaticStmBlockRef)frf).bl);
+						}
+						potential_remove.Remove(el.next);
+					}
+				}
+				while (need_analyze.Count != 0) {
+					var blk = need_analyze.First();
+					need_analyze.Remove(blk);
+					
+					if (blk == null) continue;
+					
+					// Каждый блок оптимизируем не дважды
+					if (!opt_res.Add(blk)) continue;
+					var blk_to_opt = StmParser_implementation______.StmParser_implementation______.GetBlockChain(blk, potential_remove.Contains(blk));
+					
+					ref_found = ref_found |
+						(blk.stms.Count != blk_to_opt.Count) |
+						!blk.stms.Zip(blk_to_opt, AreStmsSame).All(PassThroughFlag);
+					blk.stms = blk_to_opt;
+					
+					if (strong_opt_need) {
+						var blks = blk.GetAllFRefs().OfType<StaticStmBlockRef>().Select(GetStaticRefBlock);
+						foreach (var el in blks) need_analyze.Add(el);
+						need_analyze.Add(blk.next);
+					}
+				}
+				if (!settings.lib_mode) if (!(from bl in opt_res from frf in bl.GetAllFRefs() where frf is DynamicStmBlockRef select 1).Any())
+				{
+					foreach (var bl in bls.ToList())
+						if (!opt_res.Contains(bl.Value)) bls.Remove(bl.Key);
+				}
+			}
+			if ((from a in bls.Values from b in a.GetAllFRefs() select b).All(IsStaticRef)) LoadedFiles = null;
+			foreach (var bl in bls.Values) bl.Seal();
+		}
+		// Выполнение скрипта с начала
+		public void Execute()
+		{
+			Script p = this;
+			p.Execute(read_start_lbl_name);
+		}
+		// Выполнение от метки
+		public void Execute(string entry_point)
+		{
+			if (settings.lib_mode) throw new CannotExecInLibModeException(null);
+			if (!entry_point.Contains("#")) entry_point += "#";
+			if (!bls.ContainsKey(entry_point)) throw new EntryPointNotFoundException(null);
+			var ctx = new ExecutingContext(this,bls[entry_point],10000);
+			if (start_pos_def && !ctx.curr.StartPos) throw new CanOnlyStartFromStartPosException(null);
+			while (ctx.ExecuteNext());
+			if (stoped != null) stoped();
+		}
+		
+		// IO
+		// Загрузка в уже существующий контекст
+		internal void LoadContent(string virtual_path, BinaryReader br)
+		{
+			bool no = false;
+			var p = this;
+			var oth_main_lbl = br.ReadString();
+			var cur_virt_lbl = virtual_path;
+			var main_lbl = cur_virt_lbl.Split(new char[]{'\\'}).Last();
+			string load_path = Path.GetDirectoryName(virtual_path);
+			
+			start_pos_def = br.ReadBoolean() || no || start_pos_def;
+			int consts_count = br.ReadInt32();
+			for (int i = 1; i <= consts_count; i++) {
+				string key = br.ReadString();
+				var ct = br.ReadByte();
+				Object val = null;
+				switch (ct) {
+					case 1: val = null; break;
+					case 2: val = br.ReadString(); break;
+					case 3: val = br.ReadDouble(); break;
+				}
+				p.AddSngDef(key, val is double, val, VarAccessT.init_only, null);
+			}
+			int strs_count = br.ReadInt32();
+			for (int i = 1; i <= strs_count; i++) {
+				string key = br.ReadString();
+				var bool_mode = br.ReadBoolean();
+				string file = CombinePaths(load_path, br.ReadString());
+				AddSngDef(key, false, null, bool_mode ? VarAccessT.read_only : VarAccessT.global, file);
+			}
+			int nums_count = br.ReadInt32();
+			for (int i = 1; i <= nums_count; i++) {
+				string key = br.ReadString();
+				var bool_mode = br.ReadBoolean();
+				string file = CombinePaths(load_path, br.ReadString());
+				AddSngDef(key, true, null, bool_mode ? VarAccessT.read_only : VarAccessT.global, file);
+			}
+			
+			int blocks_total = br.ReadInt32();
+			if (blocks_total < 0 || (br.BaseStream.CanSeek && blocks_total > br.BaseStream.Length - br.BaseStream.Position))
+				throw new InvalidDataException("Invalid block count in precompiled script");
+			var set = new StmBlock[blocks_total];
+			for (int i = 0; i <= set.Length-1; i++) set[i] = new StmBlock(this);
+			int files_count = br.ReadInt32();
+			for (int i = 1; i <= files_count; i++) {
+				string curr_lbl = br.ReadString();
+				if (curr_lbl == oth_main_lbl) curr_lbl = main_lbl;
+				curr_lbl = CombinePaths(load_path, curr_lbl);
+				int blocks_count = br.ReadInt32();
+				for (int j = 1; j <= blocks_count; j++) {
+					var id = br.ReadInt32();
+					if (id < 0 || id >= set.Length)
+						throw new InvalidDataException("Invalid block id in precompiled script");
+					
+					set[id].fname = curr_lbl;
+					set[id].lbl = "#" + br.ReadString();
+					set[id].Load(br,set);
+				}
+			}
+			for (int i = 0; i <= set.Length-1; i++) {
+				var q = set[i].fname + set[i].lbl;
+				if (!bls.ContainsKey(q)) bls.Add(q, set[i]); else throw new DuplicateLabelNameException(null, q);
+			}
+			p.Optimize();
+		}
+		// Загрузка объединённого кода с добавлением объявления глобальных переменных
+		public void LoadAdd(string virtual_path, BinaryReader br)
+		{
+			Script p = this;
+			if (!br.ReadBoolean()) throw new CannotLoadAddSerializedScript(null);
+			p.LoadContent(virtual_path, br);
+		}
+		public bool BlockHasStartPos(StmBlock a)
+		{
+			StmBlock s = a;
+			return s.StartPos;
+		}
+		public IEnumerable<StmBlockRef> CollectBlockRefs(StmBlock a)
+		{
+			StmBlock s = a;
+			return s.GetAllFRefs();
+		}
+		public bool IsStaticBlockRef(StmBlockRef a)
+		{
+			return a is StaticStmBlockRef;
+		}
+		public bool IsStartBlock(StmBlock a)
+		{
+			StmBlock s = a;
+			return s.StartPos;
+		}
+		public IEnumerable<StmBlockRef> EnumerateBlockRefs(StmBlock a)
+		{
+			StmBlock s = a;
+			return s.GetAllFRefs();
+		}
+		public bool IsDynamicBlockRef(StmBlockRef a)
+		{
+			return a is DynamicStmBlockRef;
+		}
+		public bool AreStmsSame(StmBase a, StmBase b)
+		{
+			StmBase s = a;
+			StmBase stm = b;
+			return s.IsSame(stm);
+		}
+		public bool PassThroughFlag(bool a)
+		{
+			var aa = a; return aa;
+		}
+		public StmBlock GetStaticRefBlock(StaticStmBlockRef a)
+		{
+			var s = a;
+			return s.bl;
+		}
+		public bool HasDynamicRefs(StmBlock a)
+		{
+			StmBlock s = a;
+			return s.GetAllFRefs().Any(IsDynamicBlockRef);
+		}
+			// Сохранение бинарного кода в поток
+			public void SaveContent(BinaryWriter bw)
+			{
+				var p = this;
+				string fl_text;
+				if (LoadedFiles != null) {
+					bool dec_all_const;
+					do {
+						dec_all_const = true;
+						var fls = (from sp in bls.Values from a in sp.GetAllFRefs().OfType<DynamicStmBlockRef>() select a.s).ToList();
+						foreach (var el in fls) {
+							var ell = el.Optimize(new HashSet<string>(),new HashSet<string>());
+							if (ell is SInputSValue && p.ReadFile(null, ell.res)) {
+								dec_all_const = false;
+								p.AllCheckSngDef();
+							}
+						}
+					} while (!dec_all_const);
+				}
+				fl_text = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf('\\') + 1);
+				bw.Write(!fl_text.Contains("#") ? fl_text : fl_text.Remove(fl_text.IndexOf('#')));
+				bw.Write(start_pos_def);
+				bw.Write(SngDefConsts.Count);
+				foreach (var elem in SngDefConsts) {
+					bw.Write(elem.Key);
+					string str = "";
+					bool a_used = false;
+					if (elem.Value is string) {
+						a_used = true;
+						str = (string)elem.Value;
+					}
+					if (a_used) {
+						bw.Write((byte)2);
+						bw.Write(str);
+						continue;
+					}
+					double num = 0;
+					bool a_used1 = false;
+					if (elem.Value is double) {
+						a_used1 = true;
+						num = (double)elem.Value;
+					}
+					if (a_used1) {
+						bw.Write((byte)3);
+						bw.Write(num);
+						continue;
+					}
+					bw.Write((byte)1);
+				}
+				bw.Write(SngDefStrs.Count);
+				foreach (var elem in SngDefStrs) {
+					bw.Write(elem.Key);
+					bw.Write(elem.Value.Item1);
+					bw.Write(GetRelativePath(main_path, elem.Value.Item2));
+				}
+				bw.Write(SngDefNums.Count);
+				foreach (var elem in SngDefNums) {
+					bw.Write(elem.Key);
+					bw.Write(elem.Value.Item1);
+					bw.Write(GetRelativePath(main_path, elem.Value.Item2));
+				}
+				bw.Write(bls.Count);
+				var bls_grouped = bls
+				.Select(a => Tuple.Create(a.Key.Split(new char[]{'#'},2), a.Value))
+				.GroupBy(a => a.Item1[0], a => Tuple.Create(a.Item1[1], a.Item2))
+				.ToList();
+				bw.Write(bls_grouped.Count);
+				foreach (var elem in bls_grouped) {
+					bw.Write(GetRelativePath(main_path, elem.Key));
+					var lst = elem.ToList();
+					bw.Write(lst.Count);
+					foreach (var inner_elem in lst) {
+						inner_elem.Item2.SaveId(bw);
+						bw.Write(inner_elem.Item1);
+						inner_elem.Item2.Save(bw);
+					}
+				}
+			}
+		/// <summary> Сохранить скрипт в библиотеку </summary>
+		/// <param name="fname">Имя файла библиотеки</param>
+		public void SaveLib(string fname)
+		{
+			Script p = this;
+			if (!settings.lib_mode) throw new CannotSerializeInExecModeException(null);
+			var fs = File.Create(fname);
+			var sw = new StreamWriter(fs);
+			sw.Write("!PreComp=");
+			sw.Flush();
+			var bw = new BinaryWriter(fs);
+			bw.Write(true);
+			p.SaveContent(bw);
+			fs.Close();
+		}
+		/// <summary> Сохранить скрипт в поток потока str </summary>
+		public void Serialize(Stream str)
+		{
+			Script p = this;
+			var bw = new BinaryWriter(str);
+			bw.Write(false);
+			p.SaveContent(bw);
+		}
+		public IEnumerable<StmBlockRef> GatherBlockRefs(StmBlock a)
+		{
+			StmBlock s = a;
+			return s.GetAllFRefs();
+		}
+		public bool IsStaticRef(StmBlockRef a)
+		{
+			return a is StaticStmBlockRef;
+		}
+	}
+}
