@@ -157,7 +157,7 @@ namespace Test
     
     public void CompileScript()
     {
-      this.CompiledScript = new StmParser.Script(this.Owner.curr_dir + "\\" + this.Owner.main_fname, this.Params);
+      this.CompiledScript = new StmParser.Script(this.Owner.curr_dir + System.IO.Path.DirectorySeparatorChar + this.Owner.main_fname, this.Params);
     }
     
     public ScriptCompiler() => this.InitParams();
@@ -202,7 +202,7 @@ namespace Test
     internal bool StartTesting(string test_dir)
     {
       this.curr_dir = test_dir;
-      this.SettingsFileName = test_dir + "\\0.sactd";
+      this.SettingsFileName = test_dir + System.IO.Path.DirectorySeparatorChar + "0.sactd";
       bool result = !System.IO.File.Exists(this.SettingsFileName);
       if (result)
       {
@@ -325,7 +325,7 @@ namespace Test
         }
         else if (str != this.exp_opt_code)
         {
-          var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + "\\" + this.main_fname).Trim(new char[]
+          var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname).Trim(new char[]
           {
             '\n'
           }) + "\n\n\n" + "exp:" + "\n" + this.exp_opt_code + "\n\n\n" + "got:" + "\n" + str + "\n\n" + "\n" + "Update expected code?";
@@ -359,7 +359,7 @@ namespace Test
         
         if (str2 != this.exp_opt_code)
         {
-          var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + "\\" + this.main_fname).Trim(new char[]
+          var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname).Trim(new char[]
           {
             '\n'
           }) + "\n\n\n" + "exp:" + "\n" + this.exp_opt_code + "\n\n\n" + "got:" + "\n" + str2 + "\n";
@@ -370,7 +370,7 @@ namespace Test
         var ms = new System.IO.MemoryStream();
         g.CompiledScript.Serialize(ms);
         ms.Position = 0L;
-        var load_sript = StmParser.Script.LoadNew(System.IO.Path.GetFullPath(this.curr_dir + "\\" + this.main_fname), ms, g.Params);
+        var load_sript = StmParser.Script.LoadNew(System.IO.Path.GetFullPath(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname), ms, g.Params);
         
         var str3 = load_sript.ToString().Replace("#", "\\#").TrimEnd(new char[]
         {
@@ -379,7 +379,7 @@ namespace Test
         
         if (str3 != this.exp_opt_code)
         {
-          var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + "\\" + this.main_fname).Trim(new char[]
+          var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname).Trim(new char[]
           {
             '\n'
           }) + "\n\n\n" + "exp:" + "\n" + this.exp_opt_code + "\n\n\n" + "got:" + "\n" + str3 + "\n";
@@ -466,7 +466,7 @@ namespace Test
       if (this.exp_comp_err == null)
       {
         string msg;
-        msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + "\\" + this.main_fname).Trim(new char[]
+        msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname).Trim(new char[]
         {
           '\n'
         }) + "\n\n\n" + "code:" + "\n" + this.exp_opt_code + "\n\n\n" + "error:" + "\n" + a.ToString() + "\n\n\n" + "Add this to expected errors?";
@@ -496,7 +496,7 @@ namespace Test
       }
       else if (this.exp_comp_err != text)
       {
-        var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + "\\" + this.main_fname).Trim(new char[]
+        var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname).Trim(new char[]
         {
           '\n'
         }) + "\n\n\n" + "code:" + "\n" + this.exp_opt_code + "\n\n\n" + "exp:" + "\n" + this.exp_comp_err + "\n\n\n" + "got:" + "\n" + text + "\n\n\n" + "error:" + "\n" + a.ToString() + "\n\n\n" + "Add this to expected errors?";
@@ -535,7 +535,7 @@ namespace Test
       return new CompTester();
     }
     
-    internal void Test() => this.Test("TestSuite\\TestComp");
+    internal void Test() => this.Test(System.IO.Path.Combine("TestSuite", "TestComp"));
     
     internal override void Test(string dir)
     {
@@ -594,7 +594,7 @@ namespace Test
       
       if (this.Owner.exp_exec_err == null)
       {
-        var msg = this.Owner.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.Owner.curr_dir + "\\" + this.Owner.main_fname).Trim(new char[]
+        var msg = this.Owner.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.Owner.curr_dir + System.IO.Path.DirectorySeparatorChar + this.Owner.main_fname).Trim(new char[]
         {
           '\n'
         }) + "\n\n\n" + "code:" + "\n" + this.Owner.exp_opt_code + "\n\n\n" + "error:" + "\n" + a.ToString() + "\n\n\n" + "Add this to expected errors?";
@@ -624,7 +624,7 @@ namespace Test
       }
       else if (this.Owner.exp_exec_err != text)
       {
-        var msg = this.Owner.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.Owner.curr_dir + "\\" + this.Owner.main_fname).Trim(new char[]
+        var msg = this.Owner.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.Owner.curr_dir + System.IO.Path.DirectorySeparatorChar + this.Owner.main_fname).Trim(new char[]
         {
           '\n'
         }) + "\n\n\n" + "code:" + "\n" + this.Owner.exp_opt_code + "\n\n\n" + "exp:" + "\n" + this.Owner.exp_exec_err + "\n\n\n" + "got:" + "\n" + text + "\n\n\n" + "error:" + "\n" + a.ToString() + "\n\n\n" + "Add this to expected errors?";
