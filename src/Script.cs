@@ -45,6 +45,7 @@ namespace StmParser
 			br.ReadBoolean();
 			
 			sb.LoadContent(virtual_path, br);
+			sb.Optimize();
 			
 			return sb;
 		}
@@ -139,7 +140,7 @@ namespace StmParser
 		internal static string CombinePaths(string p1, string p2)
 		{
 			string res = "";
-			while (p2.StartsWith("..\\")) {
+			while (p2.StartsWith(".." + Path.DirectorySeparatorChar)) {
 				p1 = Path.GetDirectoryName(p1);
 				p2 = p2.Remove(0, 3);
 			}
@@ -162,17 +163,17 @@ namespace StmParser
 			string res = "";
 			var sb = new StringBuilder();
 			
-			var s1 = p1.Split('\\');
-			var s2 = p2.Split('\\');
+			var s1 = p1.Split(Path.DirectorySeparatorChar);
+			var s2 = p2.Split(Path.DirectorySeparatorChar);
 			int fst = PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple<string, string>(s1, s2).TakeWhile(IsEqualPair).Count();
 			
-			for (int i = 1; i <= s1.Length - fst; i++) sb.Append("..\\");
+			for (int i = 1; i <= s1.Length - fst; i++) sb.Append(".." + Path.DirectorySeparatorChar);
 			
 			string last = "";
 			foreach (var el in s2.Skip(fst)) {
 				last = el;
 				sb.Append(last);
-				sb.Append("\\");
+				sb.Append(Path.DirectorySeparatorChar);
 			}
 			sb.Length--;
 			
@@ -325,7 +326,7 @@ namespace StmParser
 		// Провести все проверки глобальных переменных
 		public void AllCheckSngDef()
 		{
-			foreach (var bl in bls.Values)
+			foreach (var bl in bls.Values.SelectMany(b => b.Chain()))
 				foreach (var stm in bl.stms)
 					stm.CheckSngDef();
 		}
@@ -378,7 +379,7 @@ namespace StmParser
 		public void Optimize()
 		{
 			var strong_opt = true;
-			foreach (var bl in bls.Values)
+			foreach (var bl in bls.Values.SelectMany(b => b.Chain()))
 				PABCSystem_implementation______.PABCSystem_implementation______.Transform(bl.stms, ReplaceAllConstsInStm);
 			if (!settings.lib_mode) {
 				string key = "";
@@ -470,7 +471,7 @@ namespace StmParser
 			var p = this;
 			var oth_main_lbl = br.ReadString();
 			var cur_virt_lbl = virtual_path;
-			var main_lbl = cur_virt_lbl.Split(new char[]{'\\'}).Last();
+			var main_lbl = cur_virt_lbl.Split(Path.DirectorySeparatorChar).Last();
 			string load_path = Path.GetDirectoryName(virtual_path);
 			
 			start_pos_def = br.ReadBoolean() || no || start_pos_def;
@@ -526,7 +527,6 @@ namespace StmParser
 				var q = set[i].fname + set[i].lbl;
 				if (!bls.ContainsKey(q)) bls.Add(q, set[i]); else throw new DuplicateLabelNameException(null, q);
 			}
-			p.Optimize();
 		}
 		// Загрузка объединённого кода с добавлением объявления глобальных переменных
 		public void LoadAdd(string virtual_path, BinaryReader br)
@@ -602,7 +602,7 @@ namespace StmParser
 						}
 					} while (!dec_all_const);
 				}
-				fl_text = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf('\\') + 1);
+				fl_text = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 				bw.Write(!fl_text.Contains("#") ? fl_text : fl_text.Remove(fl_text.IndexOf('#')));
 				bw.Write(start_pos_def);
 				bw.Write(SngDefConsts.Count);

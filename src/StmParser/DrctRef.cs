@@ -28,7 +28,7 @@ namespace StmParser
 				fname_e = fname_e.Optimize(fname_e.wrapper) as OptExprBase;
 				if (!(fname_e is IOptLiteralExpr))
 					throw new ConstExprExpectedException(fname, fname_e);
-				bl.scr.ReadFile(null, StmBase.ObjToStr(fname_e.GetRes()));
+				bl.scr.ReadFile(null, Script.CombinePaths(Path.GetDirectoryName(bl.fname), StmBase.ObjToStr(fname_e.GetRes())));
 			}
 		}
 		
@@ -133,5 +133,29 @@ namespace StmParser
 		//
 		internal static OptExprBase AsStrExpr(OptExprBase a)
 			=> OptExprBase.AsStrExpr(a);
+	}
+	
+	/// \~english
+	/// <summary><para titleref="DrctStartPos">Implements start position directive: the script may only be started from marked blocks.</para></summary>
+	public sealed class DrctStartPos : DrctStmBase
+	{
+		public void InitDrctStartPos()
+		{
+		}
+		
+		/// \~english
+		/// <summary><para titleref="DrctStartPos.Create(StmBlock, string[])">Marks the containing block as a start position.</para></summary>
+		/// <param name="bl">Containing block.</param>
+		/// <param name="par">Proccesed command parameters (none used).</param>
+		public static void Create(StmBlock bl, string[] par)
+		{
+			bl.StartPos = true;
+			bl.scr.start_pos_def = true;
+		}
+		
+		internal
+		DrctStartPos()
+			: base()
+			=> InitDrctStartPos();
 	}
 }

@@ -30,7 +30,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			return inhgc();
+			foreach(var a in inhgc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -73,7 +73,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			return inhgc();
+			foreach(var a in inhgc())yield return a;yield return Calc;
 		}
 		public OptFunc_Num(OptExprBase[] par)
 		{
@@ -126,7 +126,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			return inhgc();
+			foreach(var a in inhgc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -163,7 +163,7 @@ namespace ExprParser_implementation______
 		
 		public OptFunc_DeflyNum(System.IO.BinaryReader br,double[] nvn,string[] svn,object[] ovn):base(br,
 		"DeflyNum",nvn,svn,ovn)
-		{}
+		{ifnot=DefaultIfNot;}
 		internal void DefaultIfNot()
 		{
 			throw new ExpectedNumValueException(this);
@@ -195,7 +195,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			return inhgc();
+			foreach(var a in inhgc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -204,7 +204,7 @@ namespace ExprParser_implementation______
 			base.Save(bw);
 		}
 		protected internal OptFunc_DeflyNum()
-		{}
+		{ifnot=DefaultIfNot;}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>
 		new OptFunc_DeflyNum(par,ifnot==null?null:new cg(ifnot));
@@ -217,6 +217,56 @@ namespace ExprParser_implementation______
 			object a=par[0].GetRes();
 			if(a is string)ifnot();
 			else res=OptExprBase.ObjToNumUnsafe(a);
+		}
+	}
+	public sealed class OptFunc_Str:OptSFuncExpr
+	{
+		public OptFunc_Str(System.IO.BinaryReader br,double[] nvn,string[] svn,object[] ovn):base(br,
+		"Str",nvn,svn,ovn)
+		{}
+		public override void CheckParams()
+		{
+			if(par.Length!=1)throw new InvalidFuncParamCountException(this,name,1,par.Length);
+		}
+		public override Type[] GetTps()
+		{
+			return new Type[]{typeof(object)};
+		}
+		public override IEnumerable<Action> GetCalc()
+		{
+			foreach(var a in inhgc())yield return a;yield return Calc;
+		}
+		public OptFunc_Str(OptExprBase[] par)
+		{
+			this.par=par;name="Str";
+			CheckParams();
+		}
+		public override IOptExpr Optimize(string[] nvn,string[] svn,string[] ovn)
+		{
+			OptExprBase tmp=(par[0].Optimize(nvn,svn,ovn) as OptExprBase);
+			OptFunc_Str self=(!ReferenceEquals(tmp,par[0]))?new OptFunc_Str(new OptExprBase[]{tmp}):this;
+			if(self.par[0] is OptSExprBase)return self.par[0];
+			if(self.par[0] is IOptLiteralExpr){self.Calc();return new OptSLiteralExpr(self.res);}
+			return self;
+		}
+		public override void Save(System.IO.BinaryWriter bw)
+		{
+			bw.Write(((byte)OptExprOp.Func));
+			bw.Write(((byte)5));
+			base.Save(bw);
+		}
+		protected internal OptFunc_Str()
+		{}
+		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
+		=>new OptFunc_Str(par);
+		public IEnumerable<Action> inhgc()
+		{
+			return base.GetCalc();
+		}
+		// as StmBase.ObjToStr: num in invariant format, null as ""
+		public void Calc()
+		{
+			res=StmParser.StmBase.ObjToStr(par[0].GetRes());
 		}
 	}
 	public sealed class OptFunc_Floor:OptNFuncExpr
@@ -234,7 +284,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			return inhgc();
+			foreach(var a in inhgc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -277,7 +327,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			return inhgc();
+			foreach(var a in inhgc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -320,7 +370,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			return inhgc();
+			foreach(var a in inhgc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{

@@ -80,7 +80,7 @@ namespace StmParser
         {
             string res = "";
 
-            res = string.Format("Call {0} [Wrapped]", new StaticStmBlockRef(CalledBlock).ToString());
+            res = string.Format("Jump {0} [Wrapped]", new StaticStmBlockRef(CalledBlock).ToString());
 
             return res;
         }
@@ -211,7 +211,7 @@ namespace StmParser
         {
             base.Save(bw);
             bw.Write((byte)StmType.ST_JMP);
-            bw.Write((byte)JumpType.ST_CALL_C);
+            bw.Write((byte)JumpType.ST_CALL_W);
             CalledBlock.SaveId(bw);
         }
 

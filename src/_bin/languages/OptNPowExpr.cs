@@ -81,8 +81,6 @@ namespace ExprParser
             else
                 new_self = new_br_self;
 
-            new_self.Positive.RemoveAll(a => a is OptNLiteralExpr oe && double.IsNaN(oe.res));
-
             if (new_self.Positive.Count == 1)
                 return new_self.Positive[0];
             else
@@ -163,9 +161,9 @@ namespace ExprParser
         public override IEnumerable<Action> GetCalc()
         {
             var calc = Positive.SelectMany(a => a.GetCalc());
-            yield return this.Calc;
             foreach (var act in calc)
                 yield return act;
+            yield return this.Calc;
         }
 
         #endregion calc

@@ -117,7 +117,7 @@ namespace ExprParser
         public override bool IsSame(IOptExpr oe)
         {
             var opw = oe as OptSFuncExpr;
-            if (opw == null) return false;
+            if (opw == null || opw.name != name) return false;
             if (opw.par.Length != this.par.Length) return false;
 
             return opw.par.Zip(this.par, (x, y) => Tuple.Create(x, y)).All(IsSameSFuncPair);

@@ -190,7 +190,7 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             ec.scr.SupprIO.mX = x;
-            ec.scr.SupprIO.mX = y;
+            ec.scr.SupprIO.mY = y;
         }
 
         public OperConstMousePos(int x, int y, StmBlock bl) : base()

@@ -249,7 +249,7 @@ namespace Test
         if (i >= lines.Length)
           break;
         ccc = lines[i];
-        if (!ccc.StartsWith("#"))
+        if (!ccc.TrimStart(' ').StartsWith("#"))
           continue;
         sb = new System.Text.StringBuilder();
         old_cc = ccc;
@@ -269,11 +269,10 @@ namespace Test
           PABCSystem_implementation______.PABCSystem_implementation______.asw(ref sb, "\n");
         }
         
-        if (!old_cc.StartsWith(" "))
-          dict.Add(old_cc, sb.ToString().TrimEnd(new char[]
+        dict[old_cc.TrimStart(' ')] = sb.ToString().TrimEnd(new char[]
           {
             '\n'
-          }));
+          });
       }
       return dict;
     }
