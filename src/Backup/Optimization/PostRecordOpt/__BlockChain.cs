@@ -16,11 +16,12 @@ namespace StmParser_implementation______
         && !blk.scr.bls.Values.SelectMany(b => b.GetAllFRefs()).Any(r => !(r is StmParser.StaticStmBlockRef s) || s.bl == blk);
       List<StmParser.StmBase> res;
       try { res = OptimizeBlock(blk, flag); }
-      // an error that only taking unset variables as null brings (e.g. in a block nobody reaches any more) is left to run time
-      catch (System.Exception) when (flag) { res = OptimizeBlock(blk, false); }
+      // taking unset variables as null may make an error of a block nobody reaches any more: it stays as it is (fails at run time only)
+      catch (System.Exception) when (flag) { res = blk.stms; }
       foreach (var c in blk.Chain().Skip(1))
       {
-        for (var n = OptimizeBlock(c, false); !Same(c.stms, n); n = OptimizeBlock(c, false))
+        // until it stays the same, as Script does for labelled blocks
+        for (var n = OptimizeBlock(c, false); n.Count != c.stms.Count || !c.stms.Zip(n, c.scr.AreStmsSame).All(c.scr.PassThroughFlag); n = OptimizeBlock(c, false))
           c.stms = n;
         c.Seal();
       }
@@ -30,9 +31,6 @@ namespace StmParser_implementation______
     // names of the variables the statement reads
     internal static IEnumerable<string> Names(StmParser.StmBase s)
       => s.GetAllExprs().SelectMany(e => e.n_vars_names.Concat(e.s_vars_names).Concat(e.o_vars_names));
-    
-    static bool Same(List<StmParser.StmBase> a, List<StmParser.StmBase> b)
-      => a.Count == b.Count && a.Zip(b, (x, y) => x != null && x.IsSame(y)).All(t => t);
     
     // true when t can come back to itself (a dynamic ref may lead anywhere)
     static bool Loops(StmParser.StmBlock t)
