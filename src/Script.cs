@@ -314,12 +314,12 @@ namespace StmParser
 					SngDefNums.ContainsKey(vname) ||
 					SngDefStrs.ContainsKey(vname) ||
 					SngDefConsts.ContainsKey(vname) && !SngDefConsts[vname].Equals(val)
-				) throw new CannotOverrideConstException(null);
+				) throw new CannotOverrideConstException(vname);
 				SngDefConsts[vname] = val;
 			}
 			else {
-				if (SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(null);
-				if ((!IsNum ? SngDefNums : SngDefStrs).ContainsKey(vname)) throw new ConflictingVarTypesException(null);
+				if (SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(vname);
+				if ((!IsNum ? SngDefNums : SngDefStrs).ContainsKey(vname)) throw new ConflictingVarTypesException(vname);
 				(!IsNum ? SngDefStrs : SngDefNums)[vname] = Tuple.Create(Access == VarAccessT.read_only, fname);
 			}
 		}
@@ -335,12 +335,12 @@ namespace StmParser
 		{
 			bool no_cause = true;
 			
-			if (SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(null);
+			if (SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(vname);
 			Tuple<bool, string> ch;
 			if (SngDefNums.ContainsKey(vname)) ch = SngDefNums[vname];
 			else if (SngDefStrs.ContainsKey(vname)) ch = SngDefStrs[vname];
 			else return;
-			if (ch.Item1 && no_cause && ch.Item2 != fname) throw new CannotOverrideReadonlyException(null);
+			if (ch.Item1 && no_cause && ch.Item2 != fname) throw new CannotOverrideReadonlyException(vname);
 		}
 		
 		// Заменить все возможные константы
@@ -456,7 +456,7 @@ namespace StmParser
 		{
 			if (settings.lib_mode) throw new CannotExecInLibModeException(null);
 			if (!entry_point.Contains("#")) entry_point += "#";
-			if (!bls.ContainsKey(entry_point)) throw new EntryPointNotFoundException(null);
+			if (!bls.ContainsKey(entry_point)) throw start_pos_def ? (Exception)new CanOnlyStartFromStartPosException(null) : new EntryPointNotFoundException(null);
 			var ctx = new ExecutingContext(this,bls[entry_point],10000);
 			if (start_pos_def && !ctx.curr.StartPos) throw new CanOnlyStartFromStartPosException(null);
 			while (ctx.ExecuteNext());
@@ -491,14 +491,16 @@ namespace StmParser
 			for (int i = 1; i <= strs_count; i++) {
 				string key = br.ReadString();
 				var bool_mode = br.ReadBoolean();
-				string file = CombinePaths(load_path, br.ReadString());
+				string file = br.ReadString();
+				file = CombinePaths(load_path, file == oth_main_lbl ? main_lbl : file);
 				AddSngDef(key, false, null, bool_mode ? VarAccessT.read_only : VarAccessT.global, file);
 			}
 			int nums_count = br.ReadInt32();
 			for (int i = 1; i <= nums_count; i++) {
 				string key = br.ReadString();
 				var bool_mode = br.ReadBoolean();
-				string file = CombinePaths(load_path, br.ReadString());
+				string file = br.ReadString();
+				file = CombinePaths(load_path, file == oth_main_lbl ? main_lbl : file);
 				AddSngDef(key, true, null, bool_mode ? VarAccessT.read_only : VarAccessT.global, file);
 			}
 			

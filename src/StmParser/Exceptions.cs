@@ -7,6 +7,8 @@ namespace StmParser
 	{
 		internal static string In(Script scr)
 			=> string.IsNullOrEmpty(scr?.read_start_lbl_name) ? "" : $" (script '{System.IO.Path.GetFileName(scr.read_start_lbl_name)}')";
+		internal static string Name(object context)
+			=> context == null ? "" : $" '{context}'";
 		internal static string Cmd(string[] par)
 			=> par != null && par.Length > 0 ? par[0] : "?";
 	}
@@ -67,17 +69,17 @@ namespace StmParser
 	public class CannotOverrideConstException : Exception
 	{
 		public CannotOverrideConstException(object context)
-			: base("A constant global variable cannot be redefined or assigned") { }
+			: base($"The constant global variable{ExcMsg.Name(context)} cannot be redefined or assigned") { }
 	}
 	public class CannotOverrideReadonlyException : Exception
 	{
 		public CannotOverrideReadonlyException(object context)
-			: base("A read-only global variable can only be assigned in the file that defines it") { }
+			: base($"The read-only global variable{ExcMsg.Name(context)} can only be assigned in the file that defines it") { }
 	}
 	public class ConflictingVarTypesException : Exception
 	{
 		public ConflictingVarTypesException(object context)
-			: base("A global variable is defined both as num and as str") { }
+			: base($"The global variable{ExcMsg.Name(context)} is defined both as num and as str") { }
 	}
 	public class WrongConstTypeException : Exception
 	{
