@@ -98,10 +98,12 @@ public class OptimizerTests
 	[Fact]
 	public void SecondOptimizeChangesNothing()
 	{
-		var s = H.Compile("i=0\nCall \"#f\"\nJump \"#loop\"\n#f\nOutput \"f\"+i\nJump \"\"\n" +
-			"#loop\ni=i+1\nOutput \"i=\"+i\nJumpIf i < 3 \"#loop\" \"#end\"\n#end\nOutput \"end\"\n");
+		// a constant and WW, also after a call (Optimize has nulled the constants when it runs again),
+		// and a JumpIf that folds in one pass and is inlined in the next
+		var s = H.Compile("SngDef k=num:const=2\ni=0\nCall \"#f\"\nOutput \"w=\"+Str(WW*0+k)\nJump \"#loop\"\n" +
+			"#f\nJumpIf k = 2 \"#g\" \"\"\n#g\nOutput \"f\"+i\nJump \"\"\n#loop\ni=i+1\nOutput \"i=\"+i\nJumpIf i < k+1 \"#loop\" \"#end\"\n#end\nOutput \"end\"\n");
 		var code = s.ToString();
-		const string otp = "f0\ni=1\ni=2\ni=3\nend\n";
+		const string otp = "f0\nw=2\ni=1\ni=2\ni=3\nend\n";
 		Assert.Equal(otp, H.Run(s));
 		s.Optimize();
 		Assert.Equal(code, s.ToString());
