@@ -204,13 +204,14 @@ public class StmTests
 	}
 
 	[Fact]
-	public void Negative_sleep_invalid_mouse_button_and_missing_computed_label_fail_when_run_after_earlier_output()
+	public void Negative_sleep_invalid_mouse_button_and_missing_label_fail_when_compiled_or_when_run()
 	{
+		// known when compiling: a compile error
+		Assert.Contains("-1", Assert.IsType<InvalidSleepLengthException>(CompileError("Output \"a\"\nSleep 0-1\n")).Message);
+		Assert.Contains("3", Assert.IsType<InvalidMouseKeyCodeException>(CompileError("Output \"a\"\nMouseD 3\n")).Message);
 		foreach (var (main, type, name) in new[]
 		{
-			("Sleep 0-1", typeof(InvalidSleepLengthException), "-1"),
 			("Sleep Floor(r)-1", typeof(InvalidSleepLengthException), "-1"),
-			("MouseD 3", typeof(InvalidMouseKeyCodeException), "3"),
 			("MouseP Floor(r)+3", typeof(InvalidMouseKeyCodeException), "3"),
 			("Jump \"#l\"+Str(Floor(r))", typeof(LabelNotFoundException), "#l0"),
 		})

@@ -16,8 +16,8 @@ namespace StmParser_implementation______
         && !blk.scr.bls.Values.SelectMany(b => b.GetAllFRefs()).Any(r => !(r is StmParser.StaticStmBlockRef s) || s.bl == blk);
       List<StmParser.StmBase> res;
       try { res = OptimizeBlock(blk, flag); }
-      // taking unset variables as null may make an error of a block nobody reaches any more: it stays as it is (fails at run time only)
-      catch (System.Exception) when (flag) { res = blk.stms; }
+      // taking unset variables as null may make an error of a block nobody reaches any more: it is optimized as any other block
+      catch (System.Exception) when (flag) { res = OptimizeBlock(blk, false); }
       foreach (var c in blk.Chain().Skip(1))
       {
         // until it stays the same, as Script does for labelled blocks
