@@ -211,8 +211,8 @@ namespace StmParser
 			if (new string(sig_ch) == sig) {
 				fs.Position = sig_ch.Length;
 				BinaryReader br = new BinaryReader(fs);
-				LoadAdd(main_lbl,br);
-				fs.Close();
+				try { LoadAdd(main_lbl,br); }
+				finally { fs.Close(); }
 				return res;
 			}
 			else {
@@ -313,7 +313,7 @@ namespace StmParser
 				if (
 					SngDefNums.ContainsKey(vname) ||
 					SngDefStrs.ContainsKey(vname) ||
-					SngDefConsts.ContainsKey(vname) && !SngDefConsts[vname].Equals(val)
+					SngDefConsts.ContainsKey(vname) && !Equals(SngDefConsts[vname], val)
 				) throw new CannotOverrideConstException(vname);
 				SngDefConsts[vname] = val;
 			}
@@ -675,8 +675,8 @@ namespace StmParser
 			sw.Flush();
 			var bw = new BinaryWriter(fs);
 			bw.Write(true);
-			p.SaveContent(bw);
-			fs.Close();
+			try { p.SaveContent(bw); }
+			finally { fs.Close(); }
 		}
 		/// <summary> Сохранить скрипт в поток потока str </summary>
 		public void Serialize(Stream str)

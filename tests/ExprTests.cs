@@ -148,6 +148,16 @@ public class ExprTests
 	}
 
 	[Fact]
+	public void Power_with_a_literal_base_folds_its_literal_exponents_into_a_new_literal()
+	{
+		var b = new OptNLiteralExpr(2);
+		var p = new OptNPowExpr(new List<OptNExprBase> { b, new OptNLiteralExpr(3), new OptNVarExpr(new[] { 2.0 }, 0) });
+		var o = (OptNPowExpr)p.Optimize(new[] { "x" }, new string[0], new string[0]);
+		Assert.Equal(new[] { 8.0, 2.0 }, new[] { ((OptNLiteralExpr)o.Positive[0]).res, b.res });
+		Assert.Equal("(2^3^x)", p.ToString(new[] { "x" }, new string[0], new string[0]));
+	}
+
+	[Fact]
 	public void SmartSplit_keeps_strings_and_parentheses_together()
 	{
 		Assert.Equal(new[] { "Output", "\"a \\\" b\"+(1 + 2)", "x" }, EPI.SmartSplit("Output \"a \\\" b\"+(1 + 2) x", " ", -1));

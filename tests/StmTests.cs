@@ -111,10 +111,12 @@ public class StmTests
 	public void Executes_in_real_mode_through_the_User32_stand_in()
 	{
 		var dir = H.Dir("Main.sac",
-			"MousePos 5 6\nMouseD 6\nGetKey 6 a\nMouseU 6\nGetKey 6 b\nOutput Str(a)+Str(b)\n");
+			"MousePos 5 6\nMouseD 6\nGetKey 6 a\nMouseU 6\nGetKey 6 b\nOutput Str(a)+Str(b)\n" +
+			// extra buttons 5 and 6 (XBUTTON1, XBUTTON2) through a button code known only at run time
+			"Random r\nx=Floor(r)+5\nMouseD x\nGetKey 5 c\nMouse x+1 Floor(r)+1\nGetKey 6 d\nMouseP x\nGetKey 5 e\nOutput Str(c)+Str(d)+Str(e)\n");
 		var s = new Script(Path.Combine(dir, "Main.sac"), H.Params(suppr: false));
 		Assert.Null(s.SupprIO);
-		Assert.Equal("10\n", H.Run(s));
+		Assert.Equal("10\n110\n", H.Run(s));
 	}
 
 	[Fact]
@@ -164,6 +166,7 @@ public class StmTests
 		var few = CompileError("Output \"a\"\nSleep\n");
 		Assert.IsType<InsufficientStmParamCount>(few);
 		Assert.Contains("Sleep", few.Message);
+		Assert.Contains("Main.sac", Assert.IsType<InsufficientStmParamCount>(CompileError("Mouse 1\n")).Message);
 
 		var unk = CompileError("Frobnicate 1 2\n");
 		Assert.IsType<UnknownCommandException>(unk);
@@ -197,6 +200,10 @@ public class StmTests
 		Assert.IsType<ConflictingVarTypesException>(typ);
 		// the file that defines a readonly global may write it; SngDef names are lower-cased
 		Assert.Equal("1\n", H.Run(H.Compile("SngDef Glob=num:readonly\nglob=1\nOutput Str(glob)\n")));
+		// a file first read when serializing (its label was a variable) meets consts already used up (null): an error, not a crash
+		var g = Path.Combine(H.Dir("g.sac", "SngDef k=num:const=1\n#f\n"), "g.sac");
+		var late = H.Compile("SngDef k=num:const=1\nf=\"" + g + "#f\"\nCall f\n");
+		Assert.IsType<CannotOverrideConstException>(Record.Exception(() => late.Serialize(new MemoryStream())));
 
 		Assert.Contains("lim", cst.Message);
 		Assert.Contains("glob", ro.Message);

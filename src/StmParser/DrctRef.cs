@@ -61,6 +61,8 @@ namespace StmParser
 			var def = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(par[1], ":", 2);
 			var def2 = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(def[0], "=", 2);
 			var nm = def2[0].ToLower();
+			if (def2.Length < 2)
+				throw new InvalidVarTypeException(null, "");
 			bool tt;
 			if (def2[1].ToLower() == "num")
 			{

@@ -7,14 +7,17 @@
 static unsigned char keys[256]; /* bit 7: down, bit 0: toggled (flips on each press), as GetKeyState answers */
 static int cur_x, cur_y;
 
-/* down/up flag pairs of mouse_event, in the order of the button codes 1, 2, 4, 5, 6 that the operators use */
-static const unsigned down_flags[] = { 2, 8, 32, 128, 512 };
-static const unsigned up_flags[] = { 4, 16, 64, 256, 1024 };
+/* down/up flag pairs of mouse_event, in the order of the button codes 1, 2, 4, 5, 6 that the operators use;
+ * the extra buttons 5 and 6 share the X flags and are told apart by dwData (1 or 2) */
+static const unsigned down_flags[] = { 2, 8, 32, 128, 128 };
+static const unsigned up_flags[] = { 4, 16, 64, 256, 256 };
 static const unsigned char buttons[] = { 1, 2, 4, 5, 6 };
 
 void mouse_event(unsigned dwFlags, unsigned dx, unsigned dy, unsigned dwData, unsigned dwExtraInfo)
 {
 	for (int i = 0; i < 5; i++) {
+		if (i >= 3 && !(dwData & (i - 2)))
+			continue;
 		if (dwFlags & down_flags[i])
 			keys[buttons[i]] = (unsigned char)(128 | (~keys[buttons[i]] & 1));
 		if (dwFlags & up_flags[i])

@@ -64,7 +64,7 @@ namespace ExprParser
 		// kind: 1 N, 2 S, 3 O, 0 absent (FinalFixVarExprs makes it null)
 		OptExprWrapper Rebind(Func<string, int> kind, bool final, bool opt, Func<OptExprBase, OptExprBase> repl = null)
 		{
-			var res = GetNewInst(); // deep copy: Pow.Optimize edits its input
+			var res = GetNewInst(); // deep copy: the result shares no node with this
 			var t = (OptExprBase)res.GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 			if (repl != null) t = repl(t).Copy(); // Copy: no node shared between the occurrences of vn
 			var names = new List<string>();

@@ -99,7 +99,7 @@ namespace ExprParser
                     if (new_self.Positive[0] is OptNLiteralExpr k)
                     {
                         var res = new OptNPowExpr();
-                        res.Positive.Add(k);
+                        res.Positive.Add(k = new OptNLiteralExpr(k.res));
                         foreach (var a in new_self.Positive.Skip(1))
                             if (a is IOptLiteralExpr)
                                 k.res = Math.Pow(k.res, a.res);

@@ -15,7 +15,7 @@ namespace StmParser
 		protected abstract int act { get; }
 		protected abstract string name { get; }
 		
-		// MOUSEEVENTF_*DOWN of the button (UP = 2 * DOWN); 0 = invalid code
+		// MOUSEEVENTF_*DOWN of the button (UP = 2 * DOWN; 5 and 6 are XBUTTON1 and 2 in dwData); 0 = invalid code
 		static uint DownFlag(int c)
 		{
 			switch(c)
@@ -24,7 +24,7 @@ namespace StmParser
 				case 2: return 8;
 				case 4: return 32;
 				case 5: return 128;
-				case 6: return 512;
+				case 6: return 128;
 				default: return 0;
 			}
 		}
@@ -34,7 +34,7 @@ namespace StmParser
 			uint b = DownFlag(ButtonCode);
 			if(b == 0)
 				throw new InvalidMouseKeyCodeException(scr, ButtonCode);
-			mouse_event((uint)act * b, 0,0,0,0);
+			mouse_event((uint)act * b, 0,0, ButtonCode > 4 ? ButtonCode - 4u : 0,0);
 		}
 		
 		internal void CalcSuppr(ExecutingContext ec)

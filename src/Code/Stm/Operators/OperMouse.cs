@@ -22,17 +22,17 @@ namespace StmParser
 		
 		internal void Calc(ExecutingContext ec)
 		{
-			uint b = 0;
+			uint b = 0, x = 0;
 			switch(NumToInt(ButtonCode.res))
 			{
 				case 1: b = 2; break;
 				case 2: b = 8; break;
 				case 4: b = 32; break;
-				case 5: b = 128; break;
-				case 6: b = 512; break;
+				case 5: b = 128; x = 1; break;
+				case 6: b = 128; x = 2; break;
 				default: throw new InvalidMouseKeyCodeException(scr, NumToInt(ButtonCode.res));
 			}
-			mouse_event((uint)((NumToInt(ActionFlags.res) & 3) * b), 0,0,0,0);
+			mouse_event((uint)((NumToInt(ActionFlags.res) & 3) * b), 0,0,x,0);
 		}
 		
 		internal void CalcSuppr(ExecutingContext ec)
@@ -56,7 +56,7 @@ namespace StmParser
 		{
 			InitDefaults();
 			if(par.Length < 3)
-				throw new InsufficientStmParamCount(scr, 3,par);
+				throw new InsufficientStmParamCount(bl.scr, 3,par);
 			ButtonCode = new DInputNValue(par[1]);
 			ActionFlags = new DInputNValue(par[2]);
 		}

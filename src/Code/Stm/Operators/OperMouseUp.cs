@@ -32,10 +32,10 @@ namespace StmParser
 					mouse_event(64,0,0,0,0);
 					break;
 				case 5:
-					mouse_event(256,0,0,0,0);
+					mouse_event(256,0,0,1,0);
 					break;
 				case 6:
-					mouse_event(1024,0,0,0,0);
+					mouse_event(256,0,0,2,0);
 					break;
 				default:
 					throw new InvalidMouseKeyCodeException(scr, NumToInt(ButtonCode.res));
@@ -59,7 +59,7 @@ namespace StmParser
 		{
 			InitDefaults();
 			if(par.Length < 2)
-				throw new InsufficientStmParamCount(scr, 2,par);
+				throw new InsufficientStmParamCount(bl.scr, 2,par);
 			ButtonCode = new DInputNValue(par[1]);
 		}
 		
