@@ -1,8 +1,6 @@
 namespace Test
 {
   
-  public delegate void em();
-  
   public static class Program
   {
     
@@ -13,7 +11,7 @@ namespace Test
     }
     
     // Runs p on a TimedRunner thread; true when it had to be aborted after ms milliseconds
-    public static bool TimedExecute(em p, int ms)
+    public static bool TimedExecute(System.Action p, int ms)
     {
       if (p == null)
         return false;
@@ -95,7 +93,7 @@ namespace Test
       
       try
       {
-        if (Program.TimedExecute(new em(rec.ExecuteScript), TimeToExec))
+        if (Program.TimedExecute(rec.ExecuteScript, TimeToExec))
           throw new TesterException(string.Format("{0}: Error, executing took too long!{1}", this.curr_dir, '\n'));
         if (this.exp_exec_err != null)
           throw new TesterException(string.Format("{0}: Error, expected execution error not found{1}", this.curr_dir, '\n'));

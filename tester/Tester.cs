@@ -4,14 +4,14 @@ namespace Test
   public class TimedAction
   {
     
-    public em Action;
+    public System.Action Action;
     public int TimeoutMs;
     
     public void InitState()
     {
     }
     
-    public TimedAction(em _p, int _t)
+    public TimedAction(System.Action _p, int _t)
     {
       this.InitState();
       this.Action = _p;
@@ -265,8 +265,8 @@ namespace Test
             break;
           }
           
-          PABCSystem_implementation______.PABCSystem_implementation______.asw(ref sb, ccc);
-          PABCSystem_implementation______.PABCSystem_implementation______.asw(ref sb, "\n");
+          sb.Append(ccc);
+          sb.Append("\n");
         }
         
         dict[old_cc.TrimStart(' ')] = sb.ToString().TrimEnd(new char[]
@@ -305,7 +305,7 @@ namespace Test
         c.Params = ExecParams;
         g.Params.SupprIO = true;
         
-        if (Program.TimedExecute(new em(g.CompileScript), TimeToComp))
+        if (Program.TimedExecute(g.CompileScript, TimeToComp))
           throw new TesterException(string.Format("{0}: Error, compiling took too long!{1}", this.curr_dir, '\n'));
         
         var str = g.CompiledScript.ToString().Replace("#", "\\#").TrimEnd(new char[]
@@ -346,9 +346,9 @@ namespace Test
           }
         }
         
-        var optimize = PABCExtensions.PABCExtensions.atd(new PABCExtensions.j(g.CompiledScript.Optimize), 10);
+        var optimize = PABCExtensions.PABCExtensions.Repeat(g.CompiledScript.Optimize, 10);
         
-        if (Program.TimedExecute(optimize != null ? new em(optimize.Invoke) : null, TimeToComp))
+        if (Program.TimedExecute(optimize, TimeToComp))
           throw new TesterException(string.Format("{0}: Error, optimizing took too long!{1}", this.curr_dir, '\n'));
         
         var str2 = g.CompiledScript.ToString().Replace("#", "\\#").TrimEnd(new char[]
@@ -666,19 +666,19 @@ namespace Test
     
     public void OnStopped()
     {
-      PABCSystem_implementation______.PABCSystem_implementation______.asw(ref this.Output, "%stoped\n");
+      this.Output.Append("%stoped\n");
     }
     
     public void OnSuspended()
     {
-      PABCSystem_implementation______.PABCSystem_implementation______.asw(ref this.Output, "%susp_called\n");
+      this.Output.Append("%susp_called\n");
     }
     
     public void WriteLine(string a)
     {
       string s = a;
-      PABCSystem_implementation______.PABCSystem_implementation______.asw(ref this.Output, s);
-      PABCSystem_implementation______.PABCSystem_implementation______.asw(ref this.Output, "\n");
+      this.Output.Append(s);
+      this.Output.Append("\n");
     }
     
     public ExecOutputRecorder() => this.InitState();

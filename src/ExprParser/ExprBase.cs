@@ -11,8 +11,6 @@ namespace ExprParser
 	public enum ExprType : byte { PowExpr = 16, SumExpr = 17, MltExpr = 18 }
 	public enum ArithOp { Plus, Minus, Mult, Div, Pow }
 	
-	public delegate void cg();
-	
 	public class ExprContextArea { }
 	
 	public interface IOptExpr
@@ -125,7 +123,7 @@ namespace ExprParser
 		
 		/// N input as is; anything else through DeflyNum (whose CheckParams fires ifnot for S input)
 		public static OptNExprBase AsDefinitelyNumExpr(OptExprBase a, Action ifnot)
-			=> a is OptNExprBase n ? n : new OptFunc_DeflyNum(new[] { a }, ifnot == null ? null : new cg(ifnot));
+			=> a is OptNExprBase n ? n : new OptFunc_DeflyNum(new[] { a }, ifnot);
 		/// total conversion to S
 		public static OptSExprBase AsStrExpr(OptExprBase a)
 			=> a is OptSExprBase s ? s : new OptFunc_Str(new[] { a });

@@ -55,7 +55,7 @@ namespace ExprParser
 				
 				lnvn.Add(name);
 				if(aovn.Remove(name))anvn.Add(name);
-				if(PABCSystem_implementation______.PABCSystem_implementation______.asx<string>(govn,null)||govn.Remove(name))gnvn.Add(name);
+				if(govn==null||govn.Remove(name))gnvn.Add(name);
 			}
 			else if(asvn.Contains(name)||aovn.Contains(name)&&!CB_N)
 			{
@@ -68,7 +68,7 @@ namespace ExprParser
 				
 				lsvn.Add(name);
 				if(aovn.Remove(name))asvn.Add(name);
-				if(PABCSystem_implementation______.PABCSystem_implementation______.asx<string>(govn,null)||govn.Remove(name))gsvn.Add(name);
+				if(govn==null||govn.Remove(name))gsvn.Add(name);
 			}
 			else if(aovn.Contains(name))
 			{

@@ -173,10 +173,10 @@ namespace ExprParser_implementation______
 			if(par.Length!=1)throw new InvalidFuncParamCountException(this,name,1,par.Length);
 			if(par[0] is OptSExprBase)ifnot();
 		}
-		public OptFunc_DeflyNum(OptExprBase[] par,cg ifnot)
+		public OptFunc_DeflyNum(OptExprBase[] par,Action ifnot)
 		{
 			this.par=par;name="DeflyNum";
-			this.ifnot=(ifnot==null?new cg(DefaultIfNot):ifnot).Invoke;
+			this.ifnot=ifnot==null?DefaultIfNot:ifnot;
 			CheckParams();
 		}
 		public override Type[] GetTps()
@@ -187,7 +187,7 @@ namespace ExprParser_implementation______
 		{
 			OptExprBase tmp=(par[0].Optimize(nvn,svn,ovn) as OptExprBase);
 			OptFunc_DeflyNum self=!ReferenceEquals(tmp,par[0])?
-			new OptFunc_DeflyNum(new OptExprBase[]{tmp},ifnot==null?null:new cg(ifnot)):this;
+			new OptFunc_DeflyNum(new OptExprBase[]{tmp},ifnot):this;
 			self.CheckParams();
 			if(self.par[0] is OptNExprBase)return (self.par[0] as OptNExprBase);
 			if(self.par[0] is OptNullLiteralExpr)return new OptNLiteralExpr(0);
@@ -207,7 +207,7 @@ namespace ExprParser_implementation______
 		{ifnot=DefaultIfNot;}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>
-		new OptFunc_DeflyNum(par,ifnot==null?null:new cg(ifnot));
+		new OptFunc_DeflyNum(par,ifnot);
 		public IEnumerable<Action> inhgc()
 		{
 			return base.GetCalc();

@@ -142,10 +142,10 @@ namespace StmParser
 		public override string ToString()
 		{
 			StringBuilder sb = new StringBuilder();
-			asw(ref sb, "GetKey ");
-			asw(ref sb, KeyCode.ToString());
-			asw(ref sb, " ");
-			asw(ref sb, vname);
+			sb.Append("GetKey ");
+			sb.Append(KeyCode.ToString());
+			sb.Append(" ");
+			sb.Append(vname);
 			AddVarTypesComments(sb, KeyCode.GetAllExprs());
 			return sb.ToString();
 		}

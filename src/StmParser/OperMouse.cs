@@ -160,10 +160,10 @@ namespace StmParser
 		{
 			string s="";
 			StringBuilder sb = new StringBuilder();
-			asw(ref sb, "Mouse ");
-			asw(ref sb, ButtonCode.ToString());
-			asw(ref sb, " ");
-			asw(ref sb, ActionFlags.ToString());
+			sb.Append("Mouse ");
+			sb.Append(ButtonCode.ToString());
+			sb.Append(" ");
+			sb.Append(ActionFlags.ToString());
 			AddVarTypesComments(sb, ButtonCode.GetAllExprs().Concat(ActionFlags.GetAllExprs()));
 			s = sb.ToString();
 			return s;

@@ -107,10 +107,10 @@ namespace StmParser
 		public override string ToString()
 		{
 			StringBuilder sb = new StringBuilder();
-			asw(ref sb, "MousePos ");
-			asw(ref sb, x.ToString());
-			asw(ref sb, " ");
-			asw(ref sb, y.ToString());
+			sb.Append("MousePos ");
+			sb.Append(x.ToString());
+			sb.Append(" ");
+			sb.Append(y.ToString());
 			AddVarTypesComments(sb, GetAllExprs());
 			return sb.ToString();
 		}

@@ -157,8 +157,8 @@ namespace StmParser
 		{
 			string s="";
 			StringBuilder sb = new StringBuilder();
-			asw(ref sb, "MouseP ");
-			asw(ref sb, ButtonCode.ToString());
+			sb.Append("MouseP ");
+			sb.Append(ButtonCode.ToString());
 			AddVarTypesComments(sb, ButtonCode.GetAllExprs());
 			s = sb.ToString();
 			return s;

@@ -157,8 +157,8 @@ namespace StmParser
 		{
 			string s="";
 			StringBuilder sb = new StringBuilder();
-			asw(ref sb, "MouseU ");
-			asw(ref sb, ButtonCode.ToString());
+			sb.Append("MouseU ");
+			sb.Append(ButtonCode.ToString());
 			AddVarTypesComments(sb, ButtonCode.GetAllExprs());
 			s = sb.ToString();
 			return s;

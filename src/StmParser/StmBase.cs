@@ -170,8 +170,6 @@ namespace StmParser
 			add("obj", w => w.o_vars_names);
 			if (groups.Count != 0) sb.Append(" // " + string.Join("; ", groups));
 		}
-		
-		protected static void asw(ref StringBuilder sb, string s) => sb.Append(s);
 	}
 	
 	/// Base of executable statements

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 
 namespace PABCSystem
 {
@@ -49,20 +48,14 @@ namespace PABCSystem_implementation______
 			for (var i = 0; i < l.Count; i++) l[i] = f(l[i]);
 		}
 
-		public static void asw(ref StringBuilder sb, string s) => sb.Append(s);
-
 		public static int IndexOf<T>(T[] a, T x) => Array.IndexOf(a, x);
-
-		public static bool asx<T>(object a, object b) => ReferenceEquals(a, b);
 	}
 }
 
 namespace PABCExtensions
 {
-	public delegate void j();
-
 	public static class PABCExtensions
 	{
-		public static j atd(j p, int n) => () => { for (var i = 0; i < n; i++) p(); };
+		public static Action Repeat(Action p, int n) => () => { for (var i = 0; i < n; i++) p(); };
 	}
 }
