@@ -19,7 +19,7 @@ namespace StmParser
 			if (string.IsNullOrEmpty(read_start_lbl_name)) read_start_lbl_name = "";
 			if (string.IsNullOrEmpty(main_path)) main_path = "";
 			start_pos_def = false;
-			settings.hd();
+			settings.SetDefaults();
 			LoadedFiles = new HashSet<string>();
 			bls = new Dictionary<string, StmBlock>();
 			SngDefConsts = new Dictionary<string, object>();

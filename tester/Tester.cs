@@ -153,7 +153,7 @@ namespace Test
     public MiscData.ExecParams Params;
     public StmParser.Script CompiledScript;
     
-    public void InitParams() => this.Params.hd();
+    public void InitParams() => this.Params.SetDefaults();
     
     public void CompileScript()
     {
@@ -301,7 +301,7 @@ namespace Test
         g.Owner = this;
         var c = g;
         var ExecParams = new MiscData.ExecParams();
-        ExecParams.hd();
+        ExecParams.SetDefaults();
         c.Params = ExecParams;
         g.Params.SupprIO = true;
         

@@ -23,7 +23,7 @@ static class H
 	public static ExecParams Params(bool suppr = true, bool lib = false)
 	{
 		var ep = new ExecParams();
-		ep.hd();
+		ep.SetDefaults();
 		ep.SupprIO = suppr;
 		ep.lib_mode = lib;
 		return ep;

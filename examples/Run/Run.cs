@@ -15,7 +15,7 @@ static class Run
 			return 2;
 		}
 		var ep = new ExecParams();
-		ep.hd();
+		ep.SetDefaults();
 		ep.lib_mode = args.Length > 1;
 		var script = new Script(args[0], ep);
 		Console.WriteLine("--- optimized code ---");

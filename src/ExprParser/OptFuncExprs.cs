@@ -30,7 +30,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			foreach(var a in inhgc())yield return a;yield return Calc;
+			foreach(var a in BaseGetCalc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -47,7 +47,7 @@ namespace ExprParser_implementation______
 		{}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>new OptFunc_Length(par);
-		public IEnumerable<Action> inhgc()
+		public IEnumerable<Action> BaseGetCalc()
 		{
 			return base.GetCalc();
 		}
@@ -73,7 +73,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			foreach(var a in inhgc())yield return a;yield return Calc;
+			foreach(var a in BaseGetCalc())yield return a;yield return Calc;
 		}
 		public OptFunc_Num(OptExprBase[] par)
 		{
@@ -106,7 +106,7 @@ namespace ExprParser_implementation______
 		{}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>new OptFunc_Num(par);
-		public IEnumerable<Action> inhgc()
+		public IEnumerable<Action> BaseGetCalc()
 		{
 			return base.GetCalc();
 		}
@@ -126,7 +126,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			foreach(var a in inhgc())yield return a;yield return Calc;
+			foreach(var a in BaseGetCalc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -143,7 +143,7 @@ namespace ExprParser_implementation______
 		{}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>new OptFunc_KeyCode(par);
-		public IEnumerable<Action> inhgc()
+		public IEnumerable<Action> BaseGetCalc()
 		{
 			return base.GetCalc();
 		}
@@ -195,7 +195,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			foreach(var a in inhgc())yield return a;yield return Calc;
+			foreach(var a in BaseGetCalc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -208,7 +208,7 @@ namespace ExprParser_implementation______
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>
 		new OptFunc_DeflyNum(par,ifnot);
-		public IEnumerable<Action> inhgc()
+		public IEnumerable<Action> BaseGetCalc()
 		{
 			return base.GetCalc();
 		}
@@ -234,7 +234,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			foreach(var a in inhgc())yield return a;yield return Calc;
+			foreach(var a in BaseGetCalc())yield return a;yield return Calc;
 		}
 		public OptFunc_Str(OptExprBase[] par)
 		{
@@ -259,7 +259,7 @@ namespace ExprParser_implementation______
 		{}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>new OptFunc_Str(par);
-		public IEnumerable<Action> inhgc()
+		public IEnumerable<Action> BaseGetCalc()
 		{
 			return base.GetCalc();
 		}
@@ -284,7 +284,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			foreach(var a in inhgc())yield return a;yield return Calc;
+			foreach(var a in BaseGetCalc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -301,7 +301,7 @@ namespace ExprParser_implementation______
 		{}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>new OptFunc_Floor(par);
-		public IEnumerable<Action> inhgc()
+		public IEnumerable<Action> BaseGetCalc()
 		{
 			return base.GetCalc();
 		}
@@ -327,7 +327,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			foreach(var a in inhgc())yield return a;yield return Calc;
+			foreach(var a in BaseGetCalc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -344,7 +344,7 @@ namespace ExprParser_implementation______
 		{}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>new OptFunc_Round(par);
-		public IEnumerable<Action> inhgc()
+		public IEnumerable<Action> BaseGetCalc()
 		{
 			return base.GetCalc();
 		}
@@ -370,7 +370,7 @@ namespace ExprParser_implementation______
 		}
 		public override IEnumerable<Action> GetCalc()
 		{
-			foreach(var a in inhgc())yield return a;yield return Calc;
+			foreach(var a in BaseGetCalc())yield return a;yield return Calc;
 		}
 		public override void Save(System.IO.BinaryWriter bw)
 		{
@@ -387,7 +387,7 @@ namespace ExprParser_implementation______
 		{}
 		public override IOptFuncExpr GetNewInst(OptExprBase[] par)
 		=>new OptFunc_Ceil(par);
-		public IEnumerable<Action> inhgc()
+		public IEnumerable<Action> BaseGetCalc()
 		{
 			return base.GetCalc();
 		}

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace MiscData
 {
 	/// \~english
-	/// <summary>Settings of a script. A struct: call <c>hd()</c> to set the defaults.</summary>
+	/// <summary>Settings of a script. A struct: call <c>SetDefaults()</c> first.</summary>
 	public struct ExecParams
 	{
 		// Simulate input/output in SuppressedIOData instead of the real devices
@@ -15,7 +15,7 @@ namespace MiscData
 		// Most statements a block may hold after optimization
 		public int max_block_size;
 		
-		public void hd()
+		public void SetDefaults()
 		{
 			SupprIO = false;
 			lib_mode = false;

@@ -490,13 +490,13 @@ namespace StmParser
 
         public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
-            OptimizeContext2 d = new OptimizeContext2(prev_bls, nvn, svn);
+            OptimizeJumpContext d = new OptimizeJumpContext(prev_bls, nvn, svn);
             return Simplify(d.prev_bls, LeftExpr.Optimize(d.VarNames, d.StaticVarNames), RightExpr.Optimize(d.VarNames, d.StaticVarNames), CalledBlock1.Optimize(scr, d.VarNames, d.StaticVarNames), CalledBlock2.Optimize(scr, d.VarNames, d.StaticVarNames), d.OptimizeStatement);
         }
 
         public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            FinalOptimizeContext2 d = new FinalOptimizeContext2(prev_bls, nvn, svn, ovn);
+            FinalOptimizeJumpContext d = new FinalOptimizeJumpContext(prev_bls, nvn, svn, ovn);
             return Simplify(d.prev_bls, LeftExpr.FinalOptimize(d.VarNames, d.StaticVarNames, d.OuterVarNames), RightExpr.FinalOptimize(d.VarNames, d.StaticVarNames, d.OuterVarNames), CalledBlock1.FinalOptimize(scr, d.VarNames, d.StaticVarNames, d.OuterVarNames), CalledBlock2.FinalOptimize(scr, d.VarNames, d.StaticVarNames, d.OuterVarNames), d.FinalOptimizeStatement);
         }
 

@@ -25,32 +25,32 @@ namespace StmParser_implementation______
       this.var_replacements = MiscData.MiscData.ToDictionary<string, ExprParser.OptExprWrapper>(var_replacements);
     }
     
-    public static bool op_Equality(OptBlockBackupData a, OptBlockBackupData b)
+    public static bool operator ==(OptBlockBackupData a, OptBlockBackupData b)
     {
       if (!(a.StmListIndex == b.StmListIndex))
         return false;
       
-      if (!((object)a.var_lst == (object)b.var_lst))
+      if (!(a.var_lst == b.var_lst))
         return false;
       
-      if (!((object)a.var_once_used == (object)b.var_once_used))
+      if (!(a.var_once_used == b.var_once_used))
         return false;
       
-      return (object)a.var_replacements == (object)b.var_replacements;
+      return a.var_replacements == b.var_replacements;
     }
     
-    public static bool op_Inequality(OptBlockBackupData a, OptBlockBackupData b)
+    public static bool operator !=(OptBlockBackupData a, OptBlockBackupData b)
     {
       if (!(a.StmListIndex == b.StmListIndex))
         return true;
       
-      if (!((object)a.var_lst == (object)b.var_lst))
+      if (!(a.var_lst == b.var_lst))
         return true;
       
-      if (!((object)a.var_once_used == (object)b.var_once_used))
+      if (!(a.var_once_used == b.var_once_used))
         return true;
       
-      return (object)a.var_replacements != (object)b.var_replacements;
+      return a.var_replacements != b.var_replacements;
     }
     
     static OptBlockBackupData()

@@ -2,13 +2,13 @@ using System.Collections.Generic;
 
 namespace StmParser
 {
-    public class OptimizeContext2
+    public class OptimizeJumpContext
     {
         public IEnumerable<StmBlock> prev_bls;
         public HashSet<string> VarNames;
         public HashSet<string> StaticVarNames;
 
-        public OptimizeContext2(IEnumerable<StmBlock> _prev_bls, HashSet<string> _nvn, HashSet<string> _svn)
+        public OptimizeJumpContext(IEnumerable<StmBlock> _prev_bls, HashSet<string> _nvn, HashSet<string> _svn)
         {
             prev_bls = _prev_bls;
             VarNames = _nvn;
@@ -20,20 +20,20 @@ namespace StmParser
             return a.Optimize(prev_bls, VarNames, StaticVarNames);
         }
 
-        protected internal OptimizeContext2() {}
+        protected internal OptimizeJumpContext() {}
     }
 }
 
 namespace StmParser
 {
-    public class FinalOptimizeContext2
+    public class FinalOptimizeJumpContext
     {
         public IEnumerable<StmBlock> prev_bls;
         public HashSet<string> VarNames;
         public HashSet<string> StaticVarNames;
         public HashSet<string> OuterVarNames;
 
-        public FinalOptimizeContext2(IEnumerable<StmBlock> _prev_bls, HashSet<string> _nvn, HashSet<string> _svn, HashSet<string> _ovn)
+        public FinalOptimizeJumpContext(IEnumerable<StmBlock> _prev_bls, HashSet<string> _nvn, HashSet<string> _svn, HashSet<string> _ovn)
         {
             prev_bls = _prev_bls;
             VarNames = _nvn;
@@ -46,7 +46,7 @@ namespace StmParser
             return a.FinalOptimize(prev_bls, VarNames, StaticVarNames, OuterVarNames);
         }
 
-        protected internal FinalOptimizeContext2() {}
+        protected internal FinalOptimizeJumpContext() {}
     }
 }
 
