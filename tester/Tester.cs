@@ -11,11 +11,11 @@ namespace Test
     {
     }
     
-    public TimedAction(System.Action _p, int _t)
+    public TimedAction(System.Action _action, int _timeout_ms)
     {
       this.InitState();
-      this.Action = _p;
-      this.TimeoutMs = _t;
+      this.Action = _action;
+      this.TimeoutMs = _timeout_ms;
     }
     
     protected internal TimedAction() => this.InitState();
@@ -124,7 +124,7 @@ namespace Test
   {
     
     public DirectoryJob Job;
-    public Tester temp;
+    public Tester Tester;
     
     public void InitState()
     {
@@ -132,7 +132,7 @@ namespace Test
     
     public void RunJob()
     {
-      this.temp.Test(this.Job.dir);
+      this.Tester.Test(this.Job.dir);
       lock (this.Job.Completion.done_lock)
       {
         this.Job.Completion.done = this.Job.Completion.done + 1;
@@ -206,27 +206,25 @@ namespace Test
       bool result = !System.IO.File.Exists(this.SettingsFileName);
       if (result)
       {
-        var td = new CompletionCounter();
+        var counter = new CompletionCounter();
         var total_dir = 0;
-        td.done = 0;
-        td.done_lock = new object();
-        var cd = "";
+        counter.done = 0;
+        counter.done_lock = new object();
         foreach (string sub_dir in System.IO.Directory.EnumerateDirectories(this.curr_dir))
         {
-          cd = sub_dir;
-          var testers = new DirectoryJob();
-          testers.Completion = td;
-          testers.dir = cd;
-          var a = new DirectoryWorker();
-          a.Job = testers;
-          a.temp = this.Copy();
+          var job = new DirectoryJob();
+          job.Completion = counter;
+          job.dir = sub_dir;
+          var worker = new DirectoryWorker();
+          worker.Job = job;
+          worker.Tester = this.Copy();
           total_dir = total_dir + 1;
-          new System.Threading.Thread(new System.Threading.ThreadStart(a.RunJob)).Start();
+          new System.Threading.Thread(worker.RunJob).Start();
         }
         
         while (true)
         {
-          if (td.done >= total_dir)
+          if (counter.done >= total_dir)
             break;
           PABCSystem.PABCSystem.Sleep(10);
         }
@@ -240,36 +238,36 @@ namespace Test
       System.Collections.Generic.Dictionary<string, string> dict = new System.Collections.Generic.Dictionary<string, string>();
       string[] lines = PABCSystem.PABCSystem.ReadAllLines(this.SettingsFileName);
       int i = -1;
-      string ccc;
+      string line;
       System.Text.StringBuilder sb;
-      string old_cc;
+      string key;
       while (true)
       {
         i++;
         if (i >= lines.Length)
           break;
-        ccc = lines[i];
-        if (!ccc.TrimStart(' ').StartsWith("#"))
+        line = lines[i];
+        if (!line.TrimStart(' ').StartsWith("#"))
           continue;
         sb = new System.Text.StringBuilder();
-        old_cc = ccc;
+        key = line;
         while (true)
         {
           i++;
           if (i == lines.Length)
             break;
-          ccc = lines[i];
-          if (ccc.StartsWith("#") || rd_first_empty_str || ccc.StartsWith(" #"))
+          line = lines[i];
+          if (line.StartsWith("#") || rd_first_empty_str || line.StartsWith(" #"))
           {
             i--;
             break;
           }
           
-          sb.Append(ccc);
+          sb.Append(line);
           sb.Append("\n");
         }
         
-        dict[old_cc.TrimStart(' ')] = sb.ToString().TrimEnd(new char[]
+        dict[key.TrimStart(' ')] = sb.ToString().TrimEnd(new char[]
           {
             '\n'
           });
@@ -297,18 +295,17 @@ namespace Test
       
       try
       {
-        var g = new ScriptCompiler();
-        g.Owner = this;
-        var c = g;
-        var ExecParams = new MiscData.ExecParams();
-        ExecParams.SetDefaults();
-        c.Params = ExecParams;
-        g.Params.SupprIO = true;
+        var compiler = new ScriptCompiler();
+        compiler.Owner = this;
+        var ep = new MiscData.ExecParams();
+        ep.SetDefaults();
+        compiler.Params = ep;
+        compiler.Params.SupprIO = true;
         
-        if (Program.TimedExecute(g.CompileScript, TimeToComp))
+        if (Program.TimedExecute(compiler.CompileScript, TimeToComp))
           throw new TesterException(string.Format("{0}: Error, compiling took too long!{1}", this.curr_dir, '\n'));
         
-        var str = g.CompiledScript.ToString().Replace("#", "\\#").TrimEnd(new char[]
+        var str = compiler.CompiledScript.ToString().Replace("#", "\\#").TrimEnd(new char[]
         {
           '\n'
         });
@@ -346,12 +343,12 @@ namespace Test
           }
         }
         
-        var optimize = PABCExtensions.PABCExtensions.Repeat(g.CompiledScript.Optimize, 10);
+        var optimize = PABCExtensions.PABCExtensions.Repeat(compiler.CompiledScript.Optimize, 10);
         
         if (Program.TimedExecute(optimize, TimeToComp))
           throw new TesterException(string.Format("{0}: Error, optimizing took too long!{1}", this.curr_dir, '\n'));
         
-        var str2 = g.CompiledScript.ToString().Replace("#", "\\#").TrimEnd(new char[]
+        var str2 = compiler.CompiledScript.ToString().Replace("#", "\\#").TrimEnd(new char[]
         {
           '\n'
         });
@@ -367,11 +364,11 @@ namespace Test
         }
         
         var ms = new System.IO.MemoryStream();
-        g.CompiledScript.Serialize(ms);
+        compiler.CompiledScript.Serialize(ms);
         ms.Position = 0L;
-        var load_sript = StmParser.Script.LoadNew(System.IO.Path.GetFullPath(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname), ms, g.Params);
+        var loaded_script = StmParser.Script.LoadNew(System.IO.Path.GetFullPath(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname), ms, compiler.Params);
         
-        var str3 = load_sript.ToString().Replace("#", "\\#").TrimEnd(new char[]
+        var str3 = loaded_script.ToString().Replace("#", "\\#").TrimEnd(new char[]
         {
           '\n'
         });
@@ -389,11 +386,7 @@ namespace Test
         if (this.exp_comp_err != null)
           throw new TesterException(string.Format("{0}: Error, expected error not found{1}", this.curr_dir, '\n'));
         
-        result = PABCSystem.PABCSystem.Arr<StmParser.Script>(new StmParser.Script[]
-        {
-          g.CompiledScript,
-          load_sript
-        });
+        result = PABCSystem.PABCSystem.Arr(compiler.CompiledScript, loaded_script);
       }
       catch (TesterException ex)
       {
@@ -450,9 +443,9 @@ namespace Test
       set => this.exp_comp_err = value;
     }
     
-    public void HandleError(System.Exception a)
+    public void HandleError(System.Exception ex)
     {
-      System.Exception e = a;
+      System.Exception e = ex;
       
       while (true)
       {
@@ -468,7 +461,7 @@ namespace Test
         msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname).Trim(new char[]
         {
           '\n'
-        }) + "\n\n\n" + "code:" + "\n" + this.exp_opt_code + "\n\n\n" + "error:" + "\n" + a.ToString() + "\n\n\n" + "Add this to expected errors?";
+        }) + "\n\n\n" + "code:" + "\n" + this.exp_opt_code + "\n\n\n" + "error:" + "\n" + ex.ToString() + "\n\n\n" + "Add this to expected errors?";
         switch (System.Windows.Forms.MessageBox.Show(msg, "Unexpected Exception", System.Windows.Forms.MessageBoxButtons.YesNoCancel))
         {
           case System.Windows.Forms.DialogResult.Yes:
@@ -498,7 +491,7 @@ namespace Test
         var msg = this.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.curr_dir + System.IO.Path.DirectorySeparatorChar + this.main_fname).Trim(new char[]
         {
           '\n'
-        }) + "\n\n\n" + "code:" + "\n" + this.exp_opt_code + "\n\n\n" + "exp:" + "\n" + this.exp_comp_err + "\n\n\n" + "got:" + "\n" + text + "\n\n\n" + "error:" + "\n" + a.ToString() + "\n\n\n" + "Add this to expected errors?";
+        }) + "\n\n\n" + "code:" + "\n" + this.exp_opt_code + "\n\n\n" + "exp:" + "\n" + this.exp_comp_err + "\n\n\n" + "got:" + "\n" + text + "\n\n\n" + "error:" + "\n" + ex.ToString() + "\n\n\n" + "Add this to expected errors?";
         switch (System.Windows.Forms.MessageBox.Show(msg, "Wrong error text", System.Windows.Forms.MessageBoxButtons.YesNoCancel))
         {
           case System.Windows.Forms.DialogResult.Yes:
@@ -573,15 +566,15 @@ namespace Test
     {
     }
     
-    public ExecErrorHandler(StmParser.Script _s)
+    public ExecErrorHandler(StmParser.Script _script)
     {
       this.InitState();
-      this.Script = _s;
+      this.Script = _script;
     }
     
-    public void HandleExecError(System.Exception a)
+    public void HandleExecError(System.Exception ex)
     {
-      System.Exception e = a;
+      System.Exception e = ex;
       
       while (true)
       {
@@ -596,7 +589,7 @@ namespace Test
         var msg = this.Owner.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.Owner.curr_dir + System.IO.Path.DirectorySeparatorChar + this.Owner.main_fname).Trim(new char[]
         {
           '\n'
-        }) + "\n\n\n" + "code:" + "\n" + this.Owner.exp_opt_code + "\n\n\n" + "error:" + "\n" + a.ToString() + "\n\n\n" + "Add this to expected errors?";
+        }) + "\n\n\n" + "code:" + "\n" + this.Owner.exp_opt_code + "\n\n\n" + "error:" + "\n" + ex.ToString() + "\n\n\n" + "Add this to expected errors?";
         switch (System.Windows.Forms.MessageBox.Show(msg, "Unexpected Exception when executing", System.Windows.Forms.MessageBoxButtons.YesNoCancel))
         {
           case System.Windows.Forms.DialogResult.Yes:
@@ -626,7 +619,7 @@ namespace Test
         var msg = this.Owner.curr_dir + ":" + "\n\n" + "src:" + "\n" + PABCSystem.PABCSystem.ReadAllText(this.Owner.curr_dir + System.IO.Path.DirectorySeparatorChar + this.Owner.main_fname).Trim(new char[]
         {
           '\n'
-        }) + "\n\n\n" + "code:" + "\n" + this.Owner.exp_opt_code + "\n\n\n" + "exp:" + "\n" + this.Owner.exp_exec_err + "\n\n\n" + "got:" + "\n" + text + "\n\n\n" + "error:" + "\n" + a.ToString() + "\n\n\n" + "Add this to expected errors?";
+        }) + "\n\n\n" + "code:" + "\n" + this.Owner.exp_opt_code + "\n\n\n" + "exp:" + "\n" + this.Owner.exp_exec_err + "\n\n\n" + "got:" + "\n" + text + "\n\n\n" + "error:" + "\n" + ex.ToString() + "\n\n\n" + "Add this to expected errors?";
         switch (System.Windows.Forms.MessageBox.Show(msg, "Wrong error text", System.Windows.Forms.MessageBoxButtons.YesNoCancel))
         {
           case System.Windows.Forms.DialogResult.Yes:
@@ -674,9 +667,8 @@ namespace Test
       this.Output.Append("%susp_called\n");
     }
     
-    public void WriteLine(string a)
+    public void WriteLine(string s)
     {
-      string s = a;
       this.Output.Append(s);
       this.Output.Append("\n");
     }
@@ -707,13 +699,12 @@ namespace Test
       this.dir = _dir;
     }
     
-    public System.Action CreateRunner(StmParser.Script a)
+    public System.Action CreateRunner(StmParser.Script script)
     {
-      var b = new ScriptRunner();
-      b.Launcher = this;
-      b.Script = a;
-      System.Action c = new System.Action(b.Run);
-      return c;
+      var runner = new ScriptRunner();
+      runner.Launcher = this;
+      runner.Script = script;
+      return runner.Run;
     }
     
     protected internal ExecLauncher() => this.InitState();

@@ -6,7 +6,7 @@ using ExprParser;
 using Xunit;
 using EPI = ExprParser_implementation______.ExprParser_implementation______;
 
-// Issue 3: expressions as the statements use them, OptExprWrapper.FromExpr(Expr.FromString(text), null)
+// Expressions as the statements use them, OptExprWrapper.FromExpr(Expr.FromString(text), null)
 public class ExprTests
 {
 	static OptExprWrapper W(string text) => OptExprWrapper.FromExpr(Expr.FromString(text), null);
@@ -33,7 +33,7 @@ public class ExprTests
 
 	static OptExprBase Lit(object v) => v is double d ? new OptNLiteralExpr(d) : (OptExprBase)new OptSLiteralExpr((string)v);
 
-	// the acceptance values of issue 3 (and one more): text, variables, result
+	// acceptance values: text, variables, result
 	static readonly object[][] Acceptance =
 	{
 		new object[] { "Length(\"abc\")+2*3^2", new object[0], 21.0 },
@@ -43,7 +43,7 @@ public class ExprTests
 		new object[] { "KeyCode(\"A\")", new object[0], 65.0 },
 		new object[] { "a+b", new object[] { "a", 1.0, "b", 2.0 }, 3.0 },
 		new object[] { "a+b", new object[] { "a", "1", "b", "2" }, "12" },
-		// not in the issue: ^ and a function over a variable compute their operands first
+		// ^ and a function over a variable compute their operands first
 		new object[] { "x^2+Floor(x/2)", new object[] { "x", 3.0 }, 10.0 },
 	};
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Xunit;
 
-// Issue 5: the block optimizer, seen through the printed optimized code and the executed output.
+// The block optimizer, seen through the printed optimized code and the executed output.
 public class OptimizerTests
 {
 	// The statements printed under label lbl ("#" = the entry block), up to the next label

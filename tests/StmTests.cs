@@ -4,7 +4,7 @@ using MiscData;
 using StmParser;
 using Xunit;
 
-// Issue 4: scripts compiled with new Script(path, ep), printed, executed, saved and loaded
+// Scripts compiled with new Script(path, ep), printed, executed, saved and loaded
 public class StmTests
 {
 	// a two-file script with every statement and directive; lib.sac is reached through FRef and "lib.sac#f"
