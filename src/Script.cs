@@ -30,24 +30,24 @@ namespace StmParser
 		// Подключение готового скрипта из потока
 		public static Script LoadNew(string virtual_path, Stream str, ExecParams ep)
 		{
-			Script sb = new Script();
-			sb.settings = ep;
-			if (ep.SupprIO) sb.SupprIO = new SuppressedIOData();
+			Script scr = new Script();
+			scr.settings = ep;
+			if (ep.SupprIO) scr.SupprIO = new SuppressedIOData();
 			
-			sb.read_start_lbl_name = virtual_path;
-			if (sb.read_start_lbl_name.Contains("#")) {
-				sb.main_path = sb.read_start_lbl_name.Remove(sb.read_start_lbl_name.IndexOf('#'));
+			scr.read_start_lbl_name = virtual_path;
+			if (scr.read_start_lbl_name.Contains("#")) {
+				scr.main_path = scr.read_start_lbl_name.Remove(scr.read_start_lbl_name.IndexOf('#'));
 			}
-			else sb.main_path = sb.read_start_lbl_name;
-			sb.main_path = Path.GetDirectoryName(sb.main_path);
+			else scr.main_path = scr.read_start_lbl_name;
+			scr.main_path = Path.GetDirectoryName(scr.main_path);
 			
 			BinaryReader br = new BinaryReader(str);
 			br.ReadBoolean();
 			
-			sb.LoadContent(virtual_path, br);
-			sb.Optimize();
+			scr.LoadContent(virtual_path, br);
+			scr.Optimize();
 			
-			return sb;
+			return scr;
 		}
 		protected internal Script() { Initialize(); }
 		
@@ -56,7 +56,6 @@ namespace StmParser
 		// Печать
 		public override string ToString()
 		{
-			string res = "";
 			var sb = new StringBuilder();
 			var files = bls.Values.GroupBy(a => a.fname);
 			foreach (var ls in files) {
@@ -69,8 +68,7 @@ namespace StmParser
 					sb.Append("\n");
 				}
 			}
-			res = sb.ToString();
-			return res;
+			return sb.ToString();
 		}
 		// Полное имя начального файла
 		public string read_start_lbl_name;
@@ -108,10 +106,7 @@ namespace StmParser
 		public Dictionary<string, Tuple<bool, string>> SngDefNums;
 		protected internal string GetBlockFileName(StmBlock a)
 		{
-			var res = "";
-			var s = a;
-			res = s.fname;
-			return res;
+			return a.fname;
 		}
 		// Строки
 		public Dictionary<string, Tuple<bool, string>> SngDefStrs;
@@ -139,19 +134,16 @@ namespace StmParser
 		/// <returns>Если второй путь полный, то возвращает его</returns>
 		internal static string CombinePaths(string p1, string p2)
 		{
-			string res = "";
 			while (p2.StartsWith(".." + Path.DirectorySeparatorChar)) {
 				p1 = Path.GetDirectoryName(p1);
 				p2 = p2.Remove(0, 3);
 			}
-			res = Path.Combine(p1, p2);
-			return res;
+			return Path.Combine(p1, p2);
 		}
 		
 		protected internal static bool IsEqualPair(Tuple<string, string> a)
 		{
-			var b = a;
-			return b.Item1 == b.Item2;
+			return a.Item1 == a.Item2;
 		}
 		
 		/// <summary>Относительный путь от части папки к файлу</summary>
@@ -160,7 +152,6 @@ namespace StmParser
 		/// <returns>Относительный путь от p1 к p2</returns>
 		internal static string GetRelativePath(string p1, string p2)
 		{
-			string res = "";
 			var sb = new StringBuilder();
 			
 			var s1 = p1.Split(Path.DirectorySeparatorChar);
@@ -169,35 +160,28 @@ namespace StmParser
 			
 			for (int i = 1; i <= s1.Length - fst; i++) sb.Append(".." + Path.DirectorySeparatorChar);
 			
-			string last = "";
 			foreach (var el in s2.Skip(fst)) {
-				last = el;
-				sb.Append(last);
+				sb.Append(el);
 				sb.Append(Path.DirectorySeparatorChar);
 			}
 			sb.Length--;
 			
-			res = sb.ToString();
-			return res;
+			return sb.ToString();
 		}
 		
 		internal string TrimLeadingTabs(string a)
 		{
-			string res = "";
 			Array.Resize(ref TabChars, 1);
 			TabChars[0] = '\t';
-			res = a.TrimStart(TabChars);
-			return res;
+			return a.TrimStart(TabChars);
 		}
 		
 		// Подключить файл
 		internal bool ReadFile (object context, string lbl)
 		{
-			bool res = false;
 			lbl = lbl.Split(new char[]{'#'})[0];
 			if (!LoadedFiles.Add(lbl)) return false;
 			
-			res = true;
 			FileInfo fi = new FileInfo(lbl);
 			if (!fi.Exists) throw new RefFileNotFound(context, fi.FullName);
 			var main_lbl = fi.FullName;
@@ -213,7 +197,7 @@ namespace StmParser
 				BinaryReader br = new BinaryReader(fs);
 				try { LoadAdd(main_lbl,br); }
 				finally { fs.Close(); }
-				return res;
+				return true;
 			}
 			else {
 				fs.Position = 0;
@@ -231,10 +215,8 @@ namespace StmParser
 			cur.fname = main_lbl;
 			
 			bool last_op_is_jmp = false;
-			string ch = "";
 			
-			foreach (var el in spl) {
-				ch = el;
+			foreach (var ch in spl) {
 				if (ch == "") continue;
 				string hdr = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(ch, " ", 2)[0];
 				if (hdr.StartsWith("#")) {
@@ -278,7 +260,7 @@ namespace StmParser
 			cur.Seal();
 			if (cur.lbl != "") bls.Add(cur.fname + cur.lbl, cur);
 			
-			return res;
+			return true;
 		}
 		
 		// Конструкторы
@@ -333,14 +315,12 @@ namespace StmParser
 		// Проверить путь до объявления глобальной переменной
 		public void CheckCanOverride(string vname, string fname)
 		{
-			bool no_cause = true;
-			
 			if (SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(vname);
 			Tuple<bool, string> ch;
 			if (SngDefNums.ContainsKey(vname)) ch = SngDefNums[vname];
 			else if (SngDefStrs.ContainsKey(vname)) ch = SngDefStrs[vname];
 			else return;
-			if (ch.Item1 && no_cause && ch.Item2 != fname) throw new CannotOverrideReadonlyException(vname);
+			if (ch.Item1 && ch.Item2 != fname) throw new CannotOverrideReadonlyException(vname);
 		}
 		
 		// Заменить все возможные константы
@@ -371,8 +351,7 @@ namespace StmParser
 		}
 		public StmBase ReplaceAllConstsInStm(StmBase a)
 		{
-			var res = a;
-			return ReplaceAllConstsFor(res);
+			return ReplaceAllConstsFor(a);
 		}
 		
 		// Оптимизация
@@ -382,11 +361,8 @@ namespace StmParser
 			foreach (var bl in bls.Values.SelectMany(b => b.Chain()))
 				PABCSystem_implementation______.PABCSystem_implementation______.Transform(bl.stms, ReplaceAllConstsInStm);
 			if (!settings.lib_mode) {
-				string key = "";
-				foreach (var el in SngDefConsts.Keys.ToArray()) {
-					key = el;
+				foreach (var key in SngDefConsts.Keys.ToArray())
 					SngDefConsts[key] = null;
-				}
 			}
 			var ref_found = true;
 			var pr = new List<StmBlockRef>();
@@ -448,8 +424,7 @@ namespace StmParser
 		// Выполнение скрипта с начала
 		public void Execute()
 		{
-			Script p = this;
-			p.Execute(read_start_lbl_name);
+			Execute(read_start_lbl_name);
 		}
 		// Выполнение от метки
 		public void Execute(string entry_point)
@@ -467,14 +442,11 @@ namespace StmParser
 		// Загрузка в уже существующий контекст
 		internal void LoadContent(string virtual_path, BinaryReader br)
 		{
-			bool no = false;
-			var p = this;
 			var oth_main_lbl = br.ReadString();
-			var cur_virt_lbl = virtual_path;
-			var main_lbl = cur_virt_lbl.Split(Path.DirectorySeparatorChar).Last();
+			var main_lbl = virtual_path.Split(Path.DirectorySeparatorChar).Last();
 			string load_path = Path.GetDirectoryName(virtual_path);
 			
-			start_pos_def = br.ReadBoolean() || no || start_pos_def;
+			start_pos_def = br.ReadBoolean() || start_pos_def;
 			int consts_count = br.ReadInt32();
 			for (int i = 1; i <= consts_count; i++) {
 				string key = br.ReadString();
@@ -485,7 +457,7 @@ namespace StmParser
 					case 2: val = br.ReadString(); break;
 					case 3: val = br.ReadDouble(); break;
 				}
-				p.AddSngDef(key, val is double, val, VarAccessT.init_only, null);
+				AddSngDef(key, val is double, val, VarAccessT.init_only, null);
 			}
 			int strs_count = br.ReadInt32();
 			for (int i = 1; i <= strs_count; i++) {
@@ -533,19 +505,16 @@ namespace StmParser
 		// Загрузка объединённого кода с добавлением объявления глобальных переменных
 		public void LoadAdd(string virtual_path, BinaryReader br)
 		{
-			Script p = this;
 			if (!br.ReadBoolean()) throw new CannotLoadAddSerializedScript(null);
-			p.LoadContent(virtual_path, br);
+			LoadContent(virtual_path, br);
 		}
 		public bool BlockHasStartPos(StmBlock a)
 		{
-			StmBlock s = a;
-			return s.StartPos;
+			return a.StartPos;
 		}
 		public IEnumerable<StmBlockRef> CollectBlockRefs(StmBlock a)
 		{
-			StmBlock s = a;
-			return s.GetAllFRefs();
+			return a.GetAllFRefs();
 		}
 		public bool IsStaticBlockRef(StmBlockRef a)
 		{
@@ -553,13 +522,11 @@ namespace StmParser
 		}
 		public bool IsStartBlock(StmBlock a)
 		{
-			StmBlock s = a;
-			return s.StartPos;
+			return a.StartPos;
 		}
 		public IEnumerable<StmBlockRef> EnumerateBlockRefs(StmBlock a)
 		{
-			StmBlock s = a;
-			return s.GetAllFRefs();
+			return a.GetAllFRefs();
 		}
 		public bool IsDynamicBlockRef(StmBlockRef a)
 		{
@@ -567,28 +534,23 @@ namespace StmParser
 		}
 		public bool AreStmsSame(StmBase a, StmBase b)
 		{
-			StmBase s = a;
-			StmBase stm = b;
-			return s.IsSame(stm);
+			return a.IsSame(b);
 		}
 		public bool PassThroughFlag(bool a)
 		{
-			var aa = a; return aa;
+			return a;
 		}
 		public StmBlock GetStaticRefBlock(StaticStmBlockRef a)
 		{
-			var s = a;
-			return s.bl;
+			return a.bl;
 		}
 		public bool HasDynamicRefs(StmBlock a)
 		{
-			StmBlock s = a;
-			return s.GetAllFRefs().Any(IsDynamicBlockRef);
+			return a.GetAllFRefs().Any(IsDynamicBlockRef);
 		}
 			// Сохранение бинарного кода в поток
 			public void SaveContent(BinaryWriter bw)
 			{
-				var p = this;
 				string fl_text;
 				if (LoadedFiles != null) {
 					bool dec_all_const;
@@ -597,9 +559,9 @@ namespace StmParser
 						var fls = (from sp in bls.Values from a in sp.GetAllFRefs().OfType<DynamicStmBlockRef>() select a.s).ToList();
 						foreach (var el in fls) {
 							var ell = el.Optimize(new HashSet<string>(),new HashSet<string>());
-							if (ell is SInputSValue && p.ReadFile(null, ell.res)) {
+							if (ell is SInputSValue && ReadFile(null, ell.res)) {
 								dec_all_const = false;
-								p.AllCheckSngDef();
+								AllCheckSngDef();
 							}
 						}
 					} while (!dec_all_const);
@@ -610,24 +572,12 @@ namespace StmParser
 				bw.Write(SngDefConsts.Count);
 				foreach (var elem in SngDefConsts) {
 					bw.Write(elem.Key);
-					string str = "";
-					bool a_used = false;
-					if (elem.Value is string) {
-						a_used = true;
-						str = (string)elem.Value;
-					}
-					if (a_used) {
+					if (elem.Value is string str) {
 						bw.Write((byte)2);
 						bw.Write(str);
 						continue;
 					}
-					double num = 0;
-					bool a_used1 = false;
-					if (elem.Value is double) {
-						a_used1 = true;
-						num = (double)elem.Value;
-					}
-					if (a_used1) {
+					if (elem.Value is double num) {
 						bw.Write((byte)3);
 						bw.Write(num);
 						continue;
@@ -667,7 +617,6 @@ namespace StmParser
 		/// <param name="fname">Имя файла библиотеки</param>
 		public void SaveLib(string fname)
 		{
-			Script p = this;
 			if (!settings.lib_mode) throw new CannotSerializeInExecModeException(null);
 			var fs = File.Create(fname);
 			var sw = new StreamWriter(fs);
@@ -675,21 +624,19 @@ namespace StmParser
 			sw.Flush();
 			var bw = new BinaryWriter(fs);
 			bw.Write(true);
-			try { p.SaveContent(bw); }
+			try { SaveContent(bw); }
 			finally { fs.Close(); }
 		}
 		/// <summary> Сохранить скрипт в поток потока str </summary>
 		public void Serialize(Stream str)
 		{
-			Script p = this;
 			var bw = new BinaryWriter(str);
 			bw.Write(false);
-			p.SaveContent(bw);
+			SaveContent(bw);
 		}
 		public IEnumerable<StmBlockRef> GatherBlockRefs(StmBlock a)
 		{
-			StmBlock s = a;
-			return s.GetAllFRefs();
+			return a.GetAllFRefs();
 		}
 		public bool IsStaticRef(StmBlockRef a)
 		{
