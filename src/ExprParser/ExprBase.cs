@@ -164,7 +164,7 @@ namespace ExprParser
 			=> res < 0 ? "(" + res.ToString(CultureInfo.InvariantCulture) + ")" : res.ToString(CultureInfo.InvariantCulture);
 		public override void Save(BinaryWriter bw)
 		{
-			bw.Write((byte)OptExprOp.Lit); bw.Write((byte)1); bw.Write(res);
+			bw.Write((byte)OptExprOp.Lit); bw.Write(ExprNumType); bw.Write(res);
 		}
 	}
 	public sealed class OptSLiteralExpr : OptSExprBase, IOptLiteralExpr
@@ -176,7 +176,7 @@ namespace ExprParser
 			=> "\"" + ExprParser_implementation______.ExprParser_implementation______.EscapeStrSyms(res) + "\"";
 		public override void Save(BinaryWriter bw)
 		{
-			bw.Write((byte)OptExprOp.Lit); bw.Write((byte)2); bw.Write(res ?? "");
+			bw.Write((byte)OptExprOp.Lit); bw.Write(ExprNumType); bw.Write(res ?? "");
 		}
 	}
 	public sealed class OptNullLiteralExpr : OptOExprBase, IOptLiteralExpr
@@ -186,7 +186,7 @@ namespace ExprParser
 		public override string ToString(string[] nvn, string[] svn, string[] ovn) => "null";
 		public override void Save(BinaryWriter bw)
 		{
-			bw.Write((byte)OptExprOp.Lit); bw.Write((byte)3);
+			bw.Write((byte)OptExprOp.Lit); bw.Write(ExprNumType);
 		}
 	}
 }

@@ -81,9 +81,7 @@ namespace ExprParser
 		}
 		public override string ToString(string[] nvn,string[] svn,string[] ovn)
 		{
-			string res="";
-			res=string.Format("(%UnFixed+{0})",name);
-			return res;
+			return string.Format("(%UnFixed+{0})",name);
 		}
 		public void SetWrapper(OptExprWrapper wrapper)	{ base.SetWrapper(wrapper); }
 	}
@@ -124,14 +122,12 @@ namespace ExprParser
 		public override void Save(System.IO.BinaryWriter bw)
 		{
 			bw.Write(((byte)OptExprOp.NVar));
-			bw.Write(((byte)1));
+			bw.Write(ExprNumType);
 			bw.Write(id);
 		}
 		public override string ToString(string[] nvn,string[] svn,string[] ovn)
 		{
-			string res="";
-			res=nvn[id];
-			return res;
+			return nvn[id];
 		}
 		public void SetWrapper(OptExprWrapper wrapper)	{ base.SetWrapper(wrapper); }
 	}
@@ -172,14 +168,12 @@ namespace ExprParser
 		public override void Save(System.IO.BinaryWriter bw)
 		{
 			bw.Write(((byte)OptExprOp.NVar));
-			bw.Write(((byte)2));
+			bw.Write(ExprNumType);
 			bw.Write(id);
 		}
 		public override string ToString(string[] nvn,string[] svn,string[] ovn)
 		{
-			string res="";
-			res=svn[id];
-			return res;
+			return svn[id];
 		}
 		public void SetWrapper(OptExprWrapper wrapper)	{ base.SetWrapper(wrapper); }
 	}
@@ -220,14 +214,12 @@ namespace ExprParser
 		public override void Save(System.IO.BinaryWriter bw)
 		{
 			bw.Write(((byte)OptExprOp.NVar));
-			bw.Write(((byte)3));
+			bw.Write(ExprNumType);
 			bw.Write(id);
 		}
 		public override string ToString(string[] nvn,string[] svn,string[] ovn)
 		{
-			string res="";
-			res=ovn[id];
-			return res;
+			return ovn[id];
 		}
 		public void SetWrapper(OptExprWrapper wrapper)	{ base.SetWrapper(wrapper); }
 	}
@@ -240,8 +232,7 @@ namespace ExprParser
 		}
 		public double CalcN(Dictionary<string,double> n_vars,Dictionary<string,string> s_vars)
 		{
-			OptNExprWrapper self=this;
-			self.StartCalc(n_vars,s_vars);
+			StartCalc(n_vars,s_vars);
 			return Main.res;
 		}
 		public override OptExprBase GetMain()
@@ -265,8 +256,7 @@ namespace ExprParser
 		}
 		public override object Calc(Dictionary<string,double> n_vars,Dictionary<string,string> s_vars)
 		{
-			OptNExprWrapper self=this;
-			return self.CalcN(n_vars,s_vars);
+			return CalcN(n_vars,s_vars);
 		}
 	}
 	public sealed class OptSExprWrapper: OptExprWrapper
@@ -278,11 +268,8 @@ namespace ExprParser
 		}
 		public string CalcS(Dictionary<string,double> n_vars,Dictionary<string,string> s_vars)
 		{
-			string res="";
-			OptSExprWrapper self=this;
-			self.StartCalc(n_vars,s_vars);
-			res=Main.res;
-			return res;
+			StartCalc(n_vars,s_vars);
+			return Main.res;
 		}
 		public override OptExprBase GetMain()
 		{
@@ -305,8 +292,7 @@ namespace ExprParser
 		}
 		public override object Calc(Dictionary<string,double> n_vars,Dictionary<string,string> s_vars)
 		{
-			OptSExprWrapper self=this;
-			return self.CalcS(n_vars,s_vars);
+			return CalcS(n_vars,s_vars);
 		}
 	}
 	public sealed class OptOExprWrapper: OptExprWrapper
@@ -337,8 +323,7 @@ namespace ExprParser
 		}
 		public override object Calc(Dictionary<string,double> n_vars,Dictionary<string,string> s_vars)
 		{
-			OptOExprWrapper self=this;
-			self.StartCalc(n_vars,s_vars);
+			StartCalc(n_vars,s_vars);
 			return Main.GetRes();
 		}
 	}

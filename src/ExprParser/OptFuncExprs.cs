@@ -152,7 +152,7 @@ namespace ExprParser_implementation______
 			object a=par[0].GetRes();
 			switch(a)
 			{
-				case string akey_name:res=(uint)KCDData.KCDData.GetKeyCode(akey_name);break;
+				case string key_name:res=(uint)KCDData.KCDData.GetKeyCode(key_name);break;
 				default:throw new InvalidFuncParamTypesException(this,name,0,typeof(string),a?.GetType());
 			}
 		}
@@ -189,7 +189,7 @@ namespace ExprParser_implementation______
 			OptFunc_DeflyNum self=!ReferenceEquals(tmp,par[0])?
 			new OptFunc_DeflyNum(new OptExprBase[]{tmp},ifnot):this;
 			self.CheckParams();
-			if(self.par[0] is OptNExprBase)return (self.par[0] as OptNExprBase);
+			if(self.par[0] is OptNExprBase)return self.par[0];
 			if(self.par[0] is OptNullLiteralExpr)return new OptNLiteralExpr(0);
 			return self;
 		}

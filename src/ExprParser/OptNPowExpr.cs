@@ -55,7 +55,7 @@ namespace ExprParser
 
         public IEnumerable<OptExprBase> GetPositive()
         {
-            return Positive.Select(a => a as OptExprBase);
+            return Positive;
         }
 
         #region consts
@@ -179,8 +179,6 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var res = "";
-
             var sb = new StringBuilder();
             sb.Append("(");
 
@@ -194,9 +192,7 @@ namespace ExprParser
 
             sb.Append(")");
 
-            res = sb.ToString();
-
-            return res;
+            return sb.ToString();
         }
 
         public new void SetWrapper(OptExprWrapper wrapper)

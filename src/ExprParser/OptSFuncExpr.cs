@@ -25,14 +25,12 @@ namespace ExprParser
 
         protected internal void CheckParamsBase()
         {
-            var good = true;
-
             var tps = GetTps();
             if (par.Length != tps.Length)
                 throw new InvalidFuncParamCountException(this, name, tps.Length, par.Length);
 
             for (var i = 0; i <= tps.Length - 1; i++)
-                if ((par[i].GetResType() != tps[i]) && good && (par[i].GetResType() != typeof(object)))
+                if ((par[i].GetResType() != tps[i]) && (par[i].GetResType() != typeof(object)))
                     throw new InvalidFuncParamTypesException(this, name, i, tps[i], par[i].GetResType());
         }
 
@@ -133,8 +131,6 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var res = "";
-
             var sb = new StringBuilder();
             sb.Append(name);
             sb.Append("(");
@@ -149,9 +145,7 @@ namespace ExprParser
 
             sb.Append(")");
 
-            res = sb.ToString();
-
-            return res;
+            return sb.ToString();
         }
 
         public new void SetWrapper(OptExprWrapper wrapper)

@@ -14,8 +14,7 @@ namespace StmParser_implementation______
     
     public bool RewritesVar(string a)
     {
-      string b = a;
-      return this.opt_stm.DoesRewriteVar(b);
+      return this.opt_stm.DoesRewriteVar(a);
     }
     
     public StmRewriteChecker() => this.InitState();
@@ -37,14 +36,12 @@ namespace StmParser_implementation______
     
     public bool RewritesContainerVar(ExprStmOptContainer a)
     {
-      ExprStmOptContainer b = a;
-      return this.Checker.opt_stm.DoesRewriteVar(b.Statement.vname);
+      return this.Checker.opt_stm.DoesRewriteVar(a.Statement.vname);
     }
     
     public bool IsPopped(ExprStmOptContainer a)
     {
-      ExprStmOptContainer b = a;
-      return this.PopedVars.Contains(b);
+      return this.PopedVars.Contains(a);
     }
     
     public RewriteFilter() => this.InitState();
@@ -65,20 +62,17 @@ namespace StmParser_implementation______
     
     public bool VarNameEquals(string a)
     {
-      string b = a;
-      return this.Container.Statement.vname == b;
+      return this.Container.Statement.vname == a;
     }
     
     public bool VarNameMatches(string a)
     {
-      string b = a;
-      return this.Container.Statement.vname == b;
+      return this.Container.Statement.vname == a;
     }
     
     public bool HasVarName(string a)
     {
-      string b = a;
-      return this.Container.Statement.vname == b;
+      return this.Container.Statement.vname == a;
     }
     
     public VarNameMatcher() => this.InitState();
@@ -126,32 +120,27 @@ namespace StmParser_implementation______
     
     public StmParser.ExprStm MakeExprStm(System.Collections.Generic.KeyValuePair<string, ExprParser.OptExprWrapper> a)
     {
-      System.Collections.Generic.KeyValuePair<string, ExprParser.OptExprWrapper> b = a;
-      return new StmParser.ExprStm(b.Key, b.Value, this.Context.curr, this.Context.curr.scr);
+      return new StmParser.ExprStm(a.Key, a.Value, this.Context.curr, this.Context.curr.scr);
     }
     
     public StmParser.StmBase OptimizeExprStm(System.Collections.Generic.KeyValuePair<string, ExprParser.OptExprWrapper> a)
     {
-      System.Collections.Generic.KeyValuePair<string, ExprParser.OptExprWrapper> b = a;
-      return this.opt_proc(new StmParser.ExprStm(b.Key, b.Value, this.Context.curr, this.Context.curr.scr));
+      return this.opt_proc(new StmParser.ExprStm(a.Key, a.Value, this.Context.curr, this.Context.curr.scr));
     }
     
     public StmParser.StmBase FinalOptimizeStm(StmParser.StmBase a)
     {
-      StmParser.StmBase b = a;
-      return b.FinalOptimize(prev_bls.Keys, this.NoValueVars, this.SideEffectVars, this.OverwrittenVars);
+      return a.FinalOptimize(prev_bls.Keys, this.NoValueVars, this.SideEffectVars, this.OverwrittenVars);
     }
     
     public StmParser.StmBase OptimizeStm(StmParser.StmBase a)
     {
-      StmParser.StmBase b = a;
-      return b.Optimize(prev_bls.Keys, this.NoValueVars, this.SideEffectVars);
+      return a.Optimize(prev_bls.Keys, this.NoValueVars, this.SideEffectVars);
     }
     
     public StmParser.StmBase OptimizeContainer(ExprStmOptContainer a)
     {
-      ExprStmOptContainer b = a;
-      return this.opt_proc.Invoke(b.Statement);
+      return this.opt_proc.Invoke(a.Statement);
     }
     
     public BlockOptimizer() => this.InitState();

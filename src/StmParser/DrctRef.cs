@@ -20,10 +20,8 @@ namespace StmParser
 		/// <param name="par">Proccesed command parameters.</param>
 		public static void Create(StmBlock bl, string[] par)
 		{
-			var fname = "";
-			foreach (string arg in par.Skip(1))
+			foreach (string fname in par.Skip(1))
 			{
-				fname = arg;
 				var fname_e = OptExprWrapper.FromExpr(Expr.FromString(fname), null).GetMain();
 				fname_e = fname_e.Optimize(fname_e.wrapper) as OptExprBase;
 				if (!(fname_e is IOptLiteralExpr))
@@ -59,22 +57,22 @@ namespace StmParser
 			if (par.Length < 2)
 				throw new InsufficientStmParamCount(bl.scr, 2, par);
 			var def = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(par[1], ":", 2);
-			var def2 = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(def[0], "=", 2);
-			var nm = def2[0].ToLower();
-			if (def2.Length < 2)
+			var name_type = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(def[0], "=", 2);
+			var nm = name_type[0].ToLower();
+			if (name_type.Length < 2)
 				throw new InvalidVarTypeException(null, "");
-			bool tt;
-			if (def2[1].ToLower() == "num")
+			bool is_num;
+			if (name_type[1].ToLower() == "num")
 			{
-				tt = true;
+				is_num = true;
 			}
-			else if (def2[1].ToLower() == "str")
+			else if (name_type[1].ToLower() == "str")
 			{
-				tt = false;
+				is_num = false;
 			}
 			else
 			{
-				throw new InvalidVarTypeException(null, def2[1]);
+				throw new InvalidVarTypeException(null, name_type[1]);
 			}
 			object value = null;
 			StmParser.VarAccessT acc;
@@ -95,7 +93,7 @@ namespace StmParser
 				if (def.Length != 2)
 					throw new InvalidUseOfConstDefException(null);
 				var val_s = def[1];
-				var val_e = OptExprWrapper.FromExpr(Expr.FromString(val_s), tt ? new Func<OptExprBase, OptExprBase>(AsNumExpr) : AsStrExpr);
+				var val_e = OptExprWrapper.FromExpr(Expr.FromString(val_s), is_num ? new Func<OptExprBase, OptExprBase>(AsNumExpr) : AsStrExpr);
 				val_e = bl.scr.ReplaceAllConstsFor(val_e);
 				var val_opt = val_e.Optimize(new HashSet<string>(), new HashSet<string>()).GetMain();
 				if (!(val_opt is IOptLiteralExpr))
@@ -106,7 +104,7 @@ namespace StmParser
 			{
 				throw new InvalidVarAccessTypeException(null, def[1]);
 			}
-			bl.scr.AddSngDef(nm, tt, value, acc, bl.fname);
+			bl.scr.AddSngDef(nm, is_num, value, acc, bl.fname);
 		}
 		
 		/// \~english

@@ -144,9 +144,7 @@ namespace StmParser_implementation______
 		///
 		public override string ToString()
 		{
-			string result = "";
-			result = Statement.ToString();
-			return result;
+			return Statement.ToString();
 		}
 		
 		/// \~english

@@ -51,7 +51,7 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)6);
+			bw.Write((byte)StmType.ST_MISC);
 			bw.Write((byte)129);
 			bw.Write(Milliseconds);
 		}
@@ -78,9 +78,7 @@ namespace StmParser
 		/// <summary><para titleref="StmBase.ToString()">Converts the current instance to a string. An analog of <c>ToString</c> method from <c>object</c>.</para></summary>
 		public override string ToString()
 		{
-			string result = "";
-			result = $"Sleep {Milliseconds} [Const]";
-			return result;
+			return $"Sleep {Milliseconds} [Const]";
 		}
 		
 		/// \~english
@@ -139,7 +137,7 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)6);
+			bw.Write((byte)StmType.ST_MISC);
 			bw.Write((byte)131);
 			bw.Write(Text);
 		}
@@ -167,9 +165,7 @@ namespace StmParser
 		/// <remarks><para><b>Uses</b> OperConstOutput.Text</para></remarks>
 		public override string ToString()
 		{
-			string result = "";
-			result = $"Output \"{ExprParser_implementation______.ExprParser_implementation______.EscapeStrSyms(Text)}\" [Const]";
-			return result;
+			return $"Output \"{ExprParser_implementation______.ExprParser_implementation______.EscapeStrSyms(Text)}\" [Const]";
 		}
 		
 		/// \~english
@@ -242,17 +238,16 @@ namespace StmParser
 		/// <param name="nl">Number of milliseconds to wait until program execution is continued.</param>
 		public StmBase Simplify(InputNValue nl)
 		{
-			var state = this;
 			if (nl is SInputNValue)
 			{
 				int _l = StmBase.NumToInt(null, nl.res);
 				if (_l < 0)
-					throw new InvalidSleepLengthException((Script)null, _l);
-				return new OperConstSleep(_l, state.bl);
+					throw new InvalidSleepLengthException(null, _l);
+				return new OperConstSleep(_l, bl);
 			}
 			if (nl == Length)
 				return this;
-			return new OperSleep(nl, state.bl);
+			return new OperSleep(nl, bl);
 		}
 		
 		/// \~english
@@ -263,8 +258,7 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public override StmBase Optimize(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn)
 		{
-			var state = this;
-			return state.Simplify(Length.Optimize(nvn, svn));
+			return Simplify(Length.Optimize(nvn, svn));
 		}
 		
 		/// \~english
@@ -277,8 +271,7 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public override StmBase FinalOptimize(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn, System.Collections.Generic.HashSet<string> ovn)
 		{
-			var state = this;
-			return state.Simplify(Length.FinalOptimize(nvn, svn, ovn));
+			return Simplify(Length.FinalOptimize(nvn, svn, ovn));
 		}
 		
 		/// \~english
@@ -298,8 +291,7 @@ namespace StmParser
 		/// <c>oe</c>.</param>
 		public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn = null, string[] esvn = null, string[] eovn = null)
 		{
-			var state = this;
-			return state.Simplify(Length.ReplaceVar(vname, oe, envn, esvn, eovn));
+			return Simplify(Length.ReplaceVar(vname, oe, envn, esvn, eovn));
 		}
 		
 		/// \~english
@@ -314,7 +306,7 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)6);
+			bw.Write((byte)StmType.ST_MISC);
 			bw.Write((byte)1);
 			Length.Save(bw);
 		}
@@ -345,13 +337,11 @@ namespace StmParser
 		/// <para><b>Uses</b> OperSleep.Length</para></remarks>
 		public override string ToString()
 		{
-			string result = "";
 			var sb = new System.Text.StringBuilder();
 			sb.Append("Sleep ");
 			sb.Append(Length.ToString());
 			AddVarTypesComments(sb, Length.GetAllExprs());
-			result = sb.ToString();
-			return result;
+			return sb.ToString();
 		}
 		
 		/// \~english
@@ -421,11 +411,10 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public StmBase Simplify(System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn, System.Collections.Generic.HashSet<string> ovn)
 		{
-			var state = this;
 			nvn.Add(vname);
 			svn.Remove(vname);
 			if (ovn != null) ovn.Remove(vname);
-			return state;
+			return this;
 		}
 		
 		/// \~english
@@ -436,8 +425,7 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public override StmBase Optimize(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn)
 		{
-			var state = this;
-			return state.Simplify(nvn,svn,null);
+			return Simplify(nvn,svn,null);
 		}
 		
 		/// \~english
@@ -450,8 +438,7 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public override StmBase FinalOptimize(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn, System.Collections.Generic.HashSet<string> ovn)
 		{
-			var state = this;
-			return state.Simplify(nvn,svn,ovn);
+			return Simplify(nvn,svn,ovn);
 		}
 		
 		/// \~english
@@ -470,7 +457,7 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)6);
+			bw.Write((byte)StmType.ST_MISC);
 			bw.Write((byte)2);
 			bw.Write(vname);
 		}
@@ -497,9 +484,7 @@ namespace StmParser
 		/// <summary><para titleref="StmBase.ToString()">Converts the current instance to a string. An analog of <c>ToString</c> method from <c>object</c>.</para></summary>
 		public override string ToString()
 		{
-			string result = "";
-			result = $"Random {vname} [Const]";
-			return result;
+			return $"Random {vname} [Const]";
 		}
 		
 		/// \~english
@@ -572,12 +557,11 @@ namespace StmParser
 		/// <param name="notp">Value to print to the output pane.</param>
 		public StmBase Simplify(InputSValue notp)
 		{
-			var state = this;
 			if (notp is SInputSValue)
-				return new OperConstOutput(notp.res, state.bl);
-			if (state.Source == notp)
+				return new OperConstOutput(notp.res, bl);
+			if (Source == notp)
 				return this;
-			return new OperOutput(notp, state.bl);
+			return new OperOutput(notp, bl);
 		}
 		
 		/// \~english
@@ -588,8 +572,7 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public override StmBase Optimize(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn)
 		{
-			var state = this;
-			return state.Simplify(Source.Optimize(nvn, svn));
+			return Simplify(Source.Optimize(nvn, svn));
 		}
 		
 		/// \~english
@@ -602,8 +585,7 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public override StmBase FinalOptimize(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn, System.Collections.Generic.HashSet<string> ovn)
 		{
-			var state = this;
-			return state.Simplify(Source.FinalOptimize(nvn, svn, ovn));
+			return Simplify(Source.FinalOptimize(nvn, svn, ovn));
 		}
 		
 		/// \~english
@@ -622,8 +604,7 @@ namespace StmParser
 		/// <c>oe</c>.</param>
 		public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn = null, string[] esvn = null, string[] eovn = null)
 		{
-			var state = this;
-			return state.Simplify(Source.ReplaceVar(vname, oe, envn, esvn, eovn));
+			return Simplify(Source.ReplaceVar(vname, oe, envn, esvn, eovn));
 		}
 		
 		/// \~english
@@ -638,7 +619,7 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)6);
+			bw.Write((byte)StmType.ST_MISC);
 			bw.Write((byte)3);
 			Source.Save(bw);
 		}
@@ -669,13 +650,11 @@ namespace StmParser
 		/// <para><b>Uses</b> StmParser.StmBase.AddVarTypesComments(StringBuilder, IEnumerable<OptExprWrapper>)</para></remarks>
 		public override string ToString()
 		{
-			string result = "";
 			var sb = new System.Text.StringBuilder();
 			sb.Append("Output ");
 			sb.Append(Source.ToString());
 			AddVarTypesComments(sb, Source.GetAllExprs());
-			result = sb.ToString();
-			return result;
+			return sb.ToString();
 		}
 		
 		/// \~english

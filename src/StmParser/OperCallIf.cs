@@ -33,11 +33,10 @@ namespace StmParser
 
 		internal void Calc(ExecutingContext ec)
 		{
-			var state = this;
 			ec.Push(ec.next);
 			var l = Operand1.Calc(ec.nvs, ec.svs);
 			var r = Operand2.Calc(ec.nvs, ec.svs);			
-			ec.next = state.comp_obj(l,r) ? state.CalledBlock1.GetBlock(ec.scr) : state.CalledBlock2.GetBlock(ec.scr);
+			ec.next = comp_obj(l,r) ? CalledBlock1.GetBlock(ec.scr) : CalledBlock2.GetBlock(ec.scr);
 		}
 		
 		public System.Collections.Generic.IEnumerable<StmBlockRef> GetRefs()
@@ -140,14 +139,13 @@ namespace StmParser
 		
 		public StmBase Simplify(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, OptExprWrapper ne1, OptExprWrapper ne2, StmBlockRef nCalledBlock1, StmBlockRef nCalledBlock2, Func<StmBase, StmBase> optf)
 		{
-			var state = this;
 			if (
 				prev_bls != null
 				&& ne1.GetMain() is IOptLiteralExpr
 				&& ne2.GetMain() is IOptLiteralExpr
 			)
 			{
-				StmBlockRef calc_bl = state.comp_obj(ne1.GetMain().GetRes(),ne2.GetMain().GetRes()) ? nCalledBlock1 : nCalledBlock2;
+				StmBlockRef calc_bl = comp_obj(ne1.GetMain().GetRes(),ne2.GetMain().GetRes()) ? nCalledBlock1 : nCalledBlock2;
 				if (calc_bl is StaticStmBlockRef sbr && !scr.settings.jci_aggressive_unwrap)
 				{
 					return optf(
@@ -177,13 +175,12 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public override StmBase Optimize(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn)
 		{
-			var state = this;
 			var t = new OptimizeCallContext(prev_bls, nvn, svn);
-			return state.Simplify(
+			return Simplify(
 				t.prev_bls,
 				Operand1.Optimize(t.VarNames, t.StaticVarNames), Operand2.Optimize(t.VarNames, t.StaticVarNames),
 				CalledBlock1.Optimize(scr, t.VarNames,t.StaticVarNames),CalledBlock2.Optimize(scr, t.VarNames,t.StaticVarNames),
-				new Func<StmBase,StmBase>(t.OptimizeCallStatement)
+				t.OptimizeCallStatement
 			);
 		}
 
@@ -197,13 +194,12 @@ namespace StmParser
 		/// at program execution before this command is executed.</param>
 		public override StmBase FinalOptimize(System.Collections.Generic.IEnumerable<StmBlock> prev_bls, System.Collections.Generic.HashSet<string> nvn, System.Collections.Generic.HashSet<string> svn, System.Collections.Generic.HashSet<string> ovn)
 		{
-			var state = this;
 			var t = new FinalOptimizeCallContext(prev_bls, nvn, svn, ovn);
-			return state.Simplify(
+			return Simplify(
 				t.prev_bls,
 				Operand1.FinalOptimize(t.VarNames, t.StaticVarNames, t.OuterVarNames), Operand2.FinalOptimize(t.VarNames, t.StaticVarNames, t.OuterVarNames),
 				CalledBlock1.FinalOptimize(scr, t.VarNames,t.StaticVarNames,t.OuterVarNames),CalledBlock2.FinalOptimize(scr, t.VarNames,t.StaticVarNames,t.OuterVarNames),
-				new Func<StmBase,StmBase>(t.FinalOptimizeCallStatement)
+				t.FinalOptimizeCallStatement
 			);
 		}
 		
@@ -223,13 +219,12 @@ namespace StmParser
 		/// <c>oe</c>.</param>
 		public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn = null, string[] esvn = null, string[] eovn = null)
 		{
-			var state = this;
-			return state.Simplify(null, 
+			return Simplify(null, 
 				Operand1.ReplaceVar(vname, oe, envn, esvn, eovn), 
 				Operand2.ReplaceVar(vname, oe, envn, esvn, eovn),
 				CalledBlock1.ReplaceVar(vname,  oe, envn, esvn, eovn),
 				CalledBlock2.ReplaceVar(vname,  oe, envn, esvn, eovn),
-				new Func<StmBase,StmBase>(a => a)
+				a => a
 			);
 		}
 
@@ -250,8 +245,8 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)5);
-			bw.Write((byte)4);
+			bw.Write((byte)StmType.ST_JMP);
+			bw.Write((byte)JumpType.ST_CI);
 			Operand1.Save(bw);
 			bw.Write((byte)compr);
 			Operand2.Save(bw);
@@ -333,13 +328,11 @@ namespace StmParser
 		/// <para><b>Uses</b> StmParser.StmBlockRef.ToString()</para></remarks>
 		public override string ToString()
 		{
-			var state = this;
-			string result = "";
 			var sb = new System.Text.StringBuilder();
 			sb.Append("CallIf ");
 			sb.Append(Operand1.ToString());
 			sb.Append(" ");
-			sb.Append(state.GetComprStr());
+			sb.Append(GetComprStr());
 			sb.Append(" ");
 			sb.Append(Operand2.ToString());
 			sb.Append(" ");
@@ -347,8 +340,7 @@ namespace StmParser
 			sb.Append(" ");
 			sb.Append(CalledBlock2.ToString());
 			AddVarTypesComments(sb, new[] { Operand1, Operand2 }.Concat(CalledBlock1.GetAllExprs()).Concat(CalledBlock2.GetAllExprs()));
-			result = sb.ToString();
-			return result;
+			return sb.ToString();
 		}
 		
 		/// \~english

@@ -27,7 +27,7 @@ namespace StmParser
 		
 		internal void CalcSuppr(ExecutingContext ec)
 		{
-			ec.SetVar(vname, (((int)(ec.scr.SupprIO.ks[KeyCode])) & 128) == 0 ? 0d : 1d);
+			ec.SetVar(vname, (ec.scr.SupprIO.ks[KeyCode] & 128) == 0 ? 0d : 1d);
 		}
 
 		public OperConstGetKey(byte kk, string vname, StmBlock bl) : base()
@@ -61,12 +61,11 @@ namespace StmParser
 		
 		public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
 		{
-			StmBase ret = this;
 			nvn.Add(vname);
 			svn.Remove(vname);
 			if(ovn != null)
 				ovn.Remove(vname);
-			return ret;
+			return this;
 		}
 		
 		public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
@@ -87,7 +86,7 @@ namespace StmParser
 		public override void Save(System.IO.BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)3);
+			bw.Write((byte)StmType.ST_KEY);
 			bw.Write((byte)130);
 			bw.Write(KeyCode);
 			bw.Write(vname);
@@ -111,9 +110,7 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string s="";
-			s = string.Format("GetKey {0} {1} [Const]", KeyCode, vname);
-			return s;
+			return string.Format("GetKey {0} {1} [Const]", KeyCode, vname);
 		}
 	}
 }

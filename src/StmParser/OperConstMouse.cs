@@ -65,7 +65,7 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)2);
+			bw.Write((byte)StmType.ST_MOUSE);
 			bw.Write((byte)(129 + act));
 			bw.Write(ButtonCode);
 		}

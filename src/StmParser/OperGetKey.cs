@@ -116,7 +116,7 @@ namespace StmParser
 		public override void Save(BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)3);
+			bw.Write((byte)StmType.ST_KEY);
 			bw.Write((byte)2);
 			KeyCode.Save(bw);
 			bw.Write(vname);

@@ -78,11 +78,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-
-            res = string.Format("Jump {0} [Wrapped]", new StaticStmBlockRef(CalledBlock).ToString());
-
-            return res;
+            return string.Format("Jump {0} [Wrapped]", new StaticStmBlockRef(CalledBlock).ToString());
         }
 
         protected internal OperWrapedJump() {}
@@ -156,11 +152,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-
-            res = string.Format("Call {0} [Const]", new StaticStmBlockRef(CalledBlock).ToString());
-
-            return res;
+            return string.Format("Call {0} [Const]", new StaticStmBlockRef(CalledBlock).ToString());
         }
 
         protected internal OperConstCall() {}
@@ -237,11 +229,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-
-            res = string.Format("Call {0} [Wrapped]", new StaticStmBlockRef(CalledBlock).ToString());
-
-            return res;
+            return string.Format("Call {0} [Wrapped]", new StaticStmBlockRef(CalledBlock).ToString());
         }
 
         protected internal OperWrapedCall() {}
@@ -344,15 +332,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-
             var sb = new System.Text.StringBuilder();
             sb.Append("Jump ");
             sb.Append(CalledBlock.ToString());
             AddVarTypesComments(sb, CalledBlock.GetAllExprs());
-            res = sb.ToString();
-
-            return res;
+            return sb.ToString();
         }
 
         protected internal OperJump() {}
@@ -371,10 +355,9 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var p = this;
             object o1 = LeftExpr.Calc(ec.nvs, ec.svs);
             object o2 = RightExpr.Calc(ec.nvs, ec.svs);
-            ec.next = (!p.comp_obj(o1,o2)) ? CalledBlock2.GetBlock(ec.scr) : CalledBlock1.GetBlock(ec.scr);
+            ec.next = (!comp_obj(o1,o2)) ? CalledBlock2.GetBlock(ec.scr) : CalledBlock1.GetBlock(ec.scr);
         }
 
         public IEnumerable<StmBlockRef> GetRefs()
@@ -469,16 +452,15 @@ namespace StmParser
 
         public StmBase Simplify(IEnumerable<StmBlock> prev_bls, OptExprWrapper ne1, OptExprWrapper ne2, StmBlockRef nCalledBlock1, StmBlockRef nCalledBlock2, Func<StmBase, StmBase> optf)
         {
-            var p = this;
             if (prev_bls != null && ne1.GetMain() is IOptLiteralExpr && ne2.GetMain() is IOptLiteralExpr)
             {
-                StmBlockRef scr = (p.comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes())) ? nCalledBlock1 : nCalledBlock2;
-                if (scr is StaticStmBlockRef && !(this.scr.settings.jci_aggressive_unwrap))
+                StmBlockRef calc_bl = (comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes())) ? nCalledBlock1 : nCalledBlock2;
+                if (calc_bl is StaticStmBlockRef && !(scr.settings.jci_aggressive_unwrap))
                 {
-                   var nscr = scr as StaticStmBlockRef;
+                   var nscr = calc_bl as StaticStmBlockRef;
                     return optf(new OperWrapedJump(nscr.bl, bl));
                 }
-                else return optf(new OperJump(scr, bl));
+                else return optf(new OperJump(calc_bl, bl));
             }
             else
             {
@@ -529,13 +511,13 @@ namespace StmParser
             byte comprid = br.ReadByte();
             switch (comprid)
             {
-                case 1:
+                case (byte)comprT.equ:
                     o.compr = comprT.equ;
                     break;
-                case 2:
+                case (byte)comprT.less:
                     o.compr = comprT.less;
                     break;
-                case 3:
+                case (byte)comprT.more:
                     o.compr = comprT.more;
                     break;
                 default:
@@ -577,20 +559,16 @@ namespace StmParser
 
         public override string ToString()
         {
-            var p = this;
-            var gca_res = new OptExprWrapper[]
+            var operands = new OptExprWrapper[]
             {
                 LeftExpr,
                 RightExpr
             };
-            string res = "";
             var sb = new System.Text.StringBuilder();
             sb.Append("JumpIf ");
-            sb.Append(LeftExpr.ToString()); sb.Append(" "); sb.Append(p.GetComprStr()); sb.Append(" "); sb.Append(RightExpr.ToString()); sb.Append(" "); sb.Append(CalledBlock1.ToString()); sb.Append(" "); sb.Append(CalledBlock2.ToString());
-            AddVarTypesComments(sb, gca_res.Concat(CalledBlock1.GetAllExprs()).Concat(CalledBlock2.GetAllExprs()));
-            res = sb.ToString();
-
-            return res;
+            sb.Append(LeftExpr.ToString()); sb.Append(" "); sb.Append(GetComprStr()); sb.Append(" "); sb.Append(RightExpr.ToString()); sb.Append(" "); sb.Append(CalledBlock1.ToString()); sb.Append(" "); sb.Append(CalledBlock2.ToString());
+            AddVarTypesComments(sb, operands.Concat(CalledBlock1.GetAllExprs()).Concat(CalledBlock2.GetAllExprs()));
+            return sb.ToString();
         }
 
         protected internal OperJumpIf() {}
@@ -694,13 +672,9 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-
             var sb = new System.Text.StringBuilder();
             sb.Append("Call "); sb.Append(CalledBlock.ToString()); AddVarTypesComments(sb,CalledBlock.GetAllExprs());
-            res = sb.ToString();
-
-            return res;
+            return sb.ToString();
         }
 
         protected internal OperCall() {}

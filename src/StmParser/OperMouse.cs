@@ -132,7 +132,7 @@ namespace StmParser
 		public override void Save(System.IO.BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)2);
+			bw.Write((byte)StmType.ST_MOUSE);
 			bw.Write((byte)1);
 			ButtonCode.Save(bw);
 			ActionFlags.Save(bw);
@@ -158,15 +158,13 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string s="";
 			StringBuilder sb = new StringBuilder();
 			sb.Append("Mouse ");
 			sb.Append(ButtonCode.ToString());
 			sb.Append(" ");
 			sb.Append(ActionFlags.ToString());
 			AddVarTypesComments(sb, ButtonCode.GetAllExprs().Concat(ActionFlags.GetAllExprs()));
-			s = sb.ToString();
-			return s;
+			return sb.ToString();
 		}
 	}
 
@@ -219,7 +217,7 @@ namespace StmParser
         public override void Save(System.IO.BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)3);
+            bw.Write((byte)StmType.ST_KEY);
             bw.Write((byte)129);
             bw.Write(x);
             bw.Write(y);
@@ -243,9 +241,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string s="";
-            s = string.Format("MousePos {0} {1} [Const]", x, y);
-            return s;
+            return string.Format("MousePos {0} {1} [Const]", x, y);
         }
     }
 }

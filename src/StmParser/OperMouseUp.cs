@@ -91,14 +91,14 @@ namespace StmParser
 			var skk = nkk as SInputNValue;
 			if(skk != null)
 			{
-				int kkk = NumToInt( skk.res);
-				switch(kkk)
+				int code = NumToInt( skk.res);
+				switch(code)
 				{
 					case 1: case 2: case 4: case 5: case 6:
-						ret =  new OperConstMouseUp((byte)kkk, bl);
+						ret =  new OperConstMouseUp((byte)code, bl);
 						break;
 					default:
-						throw new InvalidMouseKeyCodeException(scr, kkk);
+						throw new InvalidMouseKeyCodeException(scr, code);
 				}
 			}
 			else if(ButtonCode == nkk)
@@ -132,7 +132,7 @@ namespace StmParser
 		public override void Save(System.IO.BinaryWriter bw)
 		{
 			base.Save(bw);
-			bw.Write((byte)2);
+			bw.Write((byte)StmType.ST_MOUSE);
 			bw.Write((byte)3);
 			ButtonCode.Save(bw);
 		}
@@ -155,13 +155,11 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string s="";
 			StringBuilder sb = new StringBuilder();
 			sb.Append("MouseU ");
 			sb.Append(ButtonCode.ToString());
 			AddVarTypesComments(sb, ButtonCode.GetAllExprs());
-			s = sb.ToString();
-			return s;
+			return sb.ToString();
 		}
 	}
 }
