@@ -558,8 +558,8 @@ namespace StmParser
 						dec_all_const = true;
 						var fls = (from sp in bls.Values from a in sp.GetAllFRefs().OfType<DynamicStmBlockRef>() select a.s).ToList();
 						foreach (var el in fls) {
-							var ell = el.Optimize(new HashSet<string>(),new HashSet<string>());
-							if (ell is SInputSValue && ReadFile(null, ell.res)) {
+							var opt_lbl = el.Optimize(new HashSet<string>(),new HashSet<string>());
+							if (opt_lbl is SInputSValue && ReadFile(null, opt_lbl.res)) {
 								dec_all_const = false;
 								AllCheckSngDef();
 							}
